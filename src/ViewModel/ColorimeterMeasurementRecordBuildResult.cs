@@ -1,0 +1,6 @@
+namespace 光泽度Pro.ViewModel;
+
+public sealed record ColorimeterMeasurementRecordBuildResult(
+    ColorimeterMeasurementItem Item,
+    string SpectrumSummary,
+    string LastFrameSummary);
