@@ -28,7 +28,7 @@ namespace 光泽度Pro.ViewModel
                 DevicePortOption connectTarget = SelectedPort;
                 Core.Products.ProductKind connectProductKind = connectTarget.ProductKind;
 
-                if (connectProductKind == Core.Products.ProductKind.Unknown && connectTarget.Kind == DeviceTransportKind.UsbCdc)
+                if (connectProductKind == Core.Products.ProductKind.Unknown && connectTarget.Kind == DeviceTransportKind.UsbSerial)
                 {
                     DeviceSearchStatus = GetLocalizedString("正在自动识别 USB 设备...", "Auto-identifying USB device...");
                     var probe = await DeviceConnectionCoordinator.TryIdentifyAnyUsbDeviceAsync(
@@ -68,7 +68,7 @@ namespace 光泽度Pro.ViewModel
                 }
 
                 if (connectProductKind == Core.Products.ProductKind.Gloss &&
-                    connectTarget.Kind == DeviceTransportKind.UsbCdc &&
+                    connectTarget.Kind == DeviceTransportKind.UsbSerial &&
                     string.IsNullOrWhiteSpace(connectTarget.ModelName))
                 {
                     DeviceSearchStatus = GetLocalizedString("正在识别 USB 设备...", "Identifying USB device...");

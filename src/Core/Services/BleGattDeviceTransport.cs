@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Windows;
@@ -448,7 +449,7 @@ public sealed class BleGattDeviceTransport : IDeviceTransport, IDisposable
     {
         var wire = new byte[data.Length + 1];
         wire[0] = 0x00;
-        Buffer.BlockCopy(data, 0, wire, 1, data.Length);
+        System.Buffer.BlockCopy(data, 0, wire, 1, data.Length);
         return wire;
     }
 

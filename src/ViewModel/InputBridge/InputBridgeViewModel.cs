@@ -346,7 +346,7 @@ public sealed class InputBridgeViewModel : ObservableObject
     public void ApplyProductDefaults(ProductKind productKind)
     {
         EnsureDefaultProfiles();
-        var target = productKind == ProductKind.None ? ProductKind.Gloss : productKind;
+        var target = productKind == ProductKind.Unknown ? ProductKind.Gloss : productKind;
         if (!ShouldApplyProductProfile(target, OutputTemplate))
         {
             return;

@@ -403,16 +403,16 @@ public sealed class GlossProtocolAdapter : DeviceProtocolBase, IProductProtocol
             : "";
         var productKind = frame.ProductKind == ProductKind.Unknown ? ProductKind.Gloss : frame.ProductKind;
         identity = new ProductProbeResult(
-            productKind: productKind,
-            capabilityKey: ProductRegistry.ToKey(productKind),
-            modelName: model,
-            serialNumber: serialNumber,
-            transportKind: Services.DeviceTransportKind.UsbSerial,
-            endpoint: "",
-            displayName: displayName,
-            confidence: frame.FrameKind == FrameKindV3SystemParameters ? 95 : 85,
-            matchedRule: matchedRule,
-            properties: new Dictionary<string, string>
+            productKind,
+            ProductRegistry.ToKey(productKind),
+            model,
+            serialNumber,
+            Services.DeviceTransportKind.UsbSerial,
+            "",
+            displayName,
+            frame.FrameKind == FrameKindV3SystemParameters ? 95 : 85,
+            matchedRule,
+            new Dictionary<string, string>
             {
                 ["productType"] = productType,
                 ["angles"] = angles,
