@@ -10,17 +10,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using 光泽度Pro.Core;
-using 光泽度Pro.Core.Abstractions;
-using 光泽度Pro.Core.Devices;
-using 光泽度Pro.Core.Mapping;
-using 光泽度Pro.Core.MessageRouting;
 using 光泽度Pro.Core.Messages;
 using 光泽度Pro.Core.Models;
 using 光泽度Pro.Core.Products;
 using 光泽度Pro.Model;
-using 光泽度Pro.Color;
-using 光泽度Pro.Core.Transmittance;
-using 光泽度Pro.Core.UI;
 using 光泽度Pro.Core.InputBridge.Models;
 
 namespace 光泽度Pro.ViewModel;

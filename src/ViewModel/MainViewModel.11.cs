@@ -9,13 +9,9 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using 光泽度Pro.Core.Auth;
-using 光泽度Pro.Core.Controllers;
 using 光泽度Pro.Core.Models;
 using 光泽度Pro.Core.Messages;
 using 光泽度Pro.Core.Products.Colorimeter;
-using 光泽度Pro.Core.SyncSpace;
-using 光泽度Pro.Services;
 
 namespace 光泽度Pro.ViewModel
 {

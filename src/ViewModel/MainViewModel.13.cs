@@ -221,7 +221,7 @@ public partial class MainViewModel : ObservableObject,
         RefreshCommonDeviceInfo();
     }
 
-    private static readonly (string Label, int Value)[] ColorimeterIlluminantDefinitions =
+    private static readonly (string Label, int Code)[] ColorimeterIlluminantDefinitions =
     [
         ("A", 0), ("B", 1), ("C", 2),
         ("D50", 3), ("D55", 4), ("D65", 5), ("D75", 6),
@@ -230,13 +230,13 @@ public partial class MainViewModel : ObservableObject,
         ("CWF", 19), ("U30", 20), ("U35", 21), ("DLF", 22), ("NBF", 23), ("TL83", 24)
     ];
 
-    private static readonly (string Label, int Value)[] ColorimeterObserverDefinitions =
+    private static readonly (string Label, int Code)[] ColorimeterObserverDefinitions =
     [
         ("2°", 0),
         ("10°", 1)
     ];
 
-    private static readonly (string Label, int Value)[] ColorimeterColorSpaceDefinitions =
+    private static readonly (string Label, int Code)[] ColorimeterColorSpaceDefinitions =
     [
         ("CIE-Lab", 0), ("CIE-Lch", 1), ("Hunter-Lab", 2), ("Luv", 3), ("XYZ", 4), ("Yxy", 5),
         ("RGB", 6), ("Munsell", 7), ("CMYK", 8), ("Yellowness", 9), ("Blackness", 10),
@@ -246,12 +246,12 @@ public partial class MainViewModel : ObservableObject,
         ("Color Fastness", 25), ("Metamerism", 26)
     ];
 
-    private static readonly (string Label, int Value)[] ColorimeterFormulaDefinitions =
+    private static readonly (string Label, int Code)[] ColorimeterFormulaDefinitions =
     [
         ("dE*ab", 0), ("dE*cmc", 1), ("dE*00", 2), ("dE*94", 3)
     ];
 
-    private static readonly (string Label, int Value)[] ColorimeterLanguageDefinitions =
+    private static readonly (string Label, int Code)[] ColorimeterLanguageDefinitions =
     [
         ("Chinese", 0), ("English", 1)
     ];

@@ -15,17 +15,13 @@ using 光泽度Pro.Core.Models;
 using 光泽度Pro.Core.Products;
 using 光泽度Pro.Core.Products.Colorimeter;
 using 光泽度Pro.Core.Protocols;
-using 光泽度Pro.Core.Security;
 using 光泽度Pro.Core.Services;
 using 光泽度Pro.Model;
-using 光泽度Pro.Services;
 using 光泽度Pro.ViewModel.Common;
 using 光泽度Pro.Core.Messages;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using 光泽度Pro.Core.Defaults;
-using 光泽度Pro.Core.Protocols.Custom;
 
 namespace 光泽度Pro.ViewModel
 {

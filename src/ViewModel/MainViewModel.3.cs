@@ -1,16 +1,9 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
-using 光泽度Pro.Core.Calibration;
-using 光泽度Pro.Core.Calculation;
-using 光泽度Pro.Core.Devices;
-using 光泽度Pro.Core.Interfaces;
 using 光泽度Pro.Core.Messages;
 using 光泽度Pro.Core.Products.Colorimeter;
 using 光泽度Pro.Core.Products.Gloss;
-using 光泽度Pro.Core.Products.Haze;
-using 光泽度Pro.Core.Products.Refractometer;
-using 光泽度Pro.Core.Products.SFQ;
 using 光泽度Pro.Core.Products.Transmittance;
 using 光泽度Pro.Views;
 using CommunityToolkit.Mvvm.Messaging;

@@ -9,14 +9,10 @@ using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using 光泽度Pro.Core.Calibration;
-using 光泽度Pro.Core.Compute;
 using 光泽度Pro.Core.InputBridge.Models;
 using 光泽度Pro.Core.Messages;
-using 光泽度Pro.Core.PiPoint;
 using 光泽度Pro.Core.Products;
 using 光泽度Pro.Core.Services;
-using 光泽度Pro.Core.Transmittance;
 using 光泽度Pro.Model;
 using 光泽度Pro.Service;
 using Color = System.Windows.Media.Color;
@@ -149,7 +145,7 @@ namespace 光泽度Pro.ViewModel
             InputBridge.RefreshPreview(BuildInputBridgeContext());
             RefreshLatestEvaluation();
             OnPropertyChanged(nameof(CanAddStandard));
-            RefreshHistoryView(resetPage: true);
+            RefreshHistoryView(resetToFirstPage: true);
         }
 
         private void AutoSaveWorkspace()
@@ -391,7 +387,7 @@ namespace 光泽度Pro.ViewModel
             await Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 CurrentUser = session;
-                AuthStatus = session == null ? AuthStatus.LoggedOut : AuthStatus.LoggedIn;
+                AuthStatus = session == null ? AuthStatus.SignedOut : AuthStatus.SignedIn;
                 NotifyDeviceBindingStateChanged();
             });
             if (session != null)

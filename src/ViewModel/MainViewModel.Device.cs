@@ -64,7 +64,7 @@ namespace 光泽度Pro.ViewModel
 
                 if (connectProductKind != ActiveProductKind)
                 {
-                    SetActiveProduct(connectProductKind, saveState: true);
+                    SetActiveProduct(connectProductKind, saveWorkspace: true);
                 }
 
                 if (connectProductKind == Core.Products.ProductKind.Gloss &&
@@ -326,7 +326,7 @@ namespace 光泽度Pro.ViewModel
                 GetLocalizedString("未判定", "Not evaluated"),
                 GetLocalizedString("标准样", "Standard"),
                 GetLocalizedString("样品", "Sample"),
-                name: retestTarget?.Name ?? GenerateNextColorimeterMeasurementName(measurement.SampleKind));
+                displayName: retestTarget?.Name ?? GenerateNextColorimeterMeasurementName(measurement.SampleKind));
             var item = result.Item;
             ColorimeterSpectrumSummary = result.SpectrumSummary;
             if (retestTarget != null)

@@ -1,12 +1,9 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using 光泽度Pro.Command;
 using 光泽度Pro.Core.Products;
 using 光泽度Pro.Core.Models;
 using 光泽度Pro.Core.Services;
-using 光泽度Pro.Core.Measurement;
-using 光泽度Pro.View.Dialogs;
 using System;
 using System.Collections.ObjectModel;
 using System.Collections.Concurrent;
@@ -70,7 +67,7 @@ public partial class MainViewModel : ObservableObject, IDisposable,
     private System.Threading.CancellationTokenSource? _pendingV3VisibilityCts;
     private readonly DeviceCommandSession _deviceCommandSession;
     private readonly ColorimeterCommandService _colorimeterCommandService;
-    private MeasurementCaptureTarget? _pendingCaptureTarget;
+    private MeasurementCaptureTarget _pendingCaptureTarget = MeasurementCaptureTarget.Sample;
     private bool _isTglBleWriteSequenceInFlight;
     private bool _isDisconnectingDevice;
     private DevicePortOption? _selectedPort;
