@@ -112,6 +112,19 @@ namespace 光泽度Pro
             UnregisterInputBridgeHotkeys();
         }
 
+        private void UnregisterInputBridgeHotkeys()
+        {
+            var handle = new WindowInteropHelper(this).Handle;
+            if (handle != IntPtr.Zero)
+            {
+                UnregisterHotKey(handle, HotkeySendId);
+                UnregisterHotKey(handle, HotkeyPauseId);
+                UnregisterHotKey(handle, HotkeyEmergencyStopId);
+            }
+
+            _hotkeySource?.RemoveHook(InputBridgeHotkeyHook);
+        }
+
         private void RegisterInputBridgeHotkeys()
         {
             var handle = new WindowInteropHelper(this).Handle;
@@ -549,7 +562,13 @@ namespace 光泽度Pro
         private void SwitchLanguage_Click(object sender, RoutedEventArgs e)
         {
             var viewModel = (MainViewModel)DataContext;
-            viewModel.SwitchLanguage();
+            // “中”与“EN”各自选定语言，已是该语言时不切换
+            var language = (sender as Button)?.Content as string == "EN" ? "en" : "zh";
+            if (viewModel.CurrentLanguage != language)
+            {
+                viewModel.SwitchLanguage();
+            }
+
             ShowToast(viewModel.CurrentLanguage == "zh" ? "语言已切换为中文" : "Language switched to English", ToastType.Info);
         }
 
@@ -657,7 +676,7 @@ namespace 光泽度Pro
                         MessageBoxImage.Warning,
                         confirmText,
                         cancelText,
-                        destructive: true);
+                        isDestructive: true);
 
                     if (result == MessageBoxResult.Yes)
                     {
@@ -1094,7 +1113,7 @@ namespace 光泽度Pro
                 MessageBoxImage.Warning,
                 confirmText,
                 cancelText,
-                destructive: true);
+                isDestructive: true);
 
             if (result == MessageBoxResult.Yes)
             {
@@ -1106,7 +1125,10 @@ namespace 光泽度Pro
         private void ClearRecords_Click(object sender, RoutedEventArgs e)
         {
             var viewModel = (MainViewModel)DataContext;
-            if (viewModel.Measurements.Count == 0)
+            var hasRecords = viewModel.ActiveProductKind == ProductKind.Colorimeter
+                ? viewModel.ColorimeterMeasurements.Any(item => item.Type != "standard")
+                : viewModel.Measurements.Count > 0;
+            if (!hasRecords)
             {
                 ShowToast(viewModel.CurrentLanguage == "zh" ? "当前项目没有可清空的记录" : "No records to clear", ToastType.Info);
                 return;
@@ -1126,7 +1148,7 @@ namespace 光泽度Pro
                 MessageBoxImage.Warning,
                 confirmText,
                 cancelText,
-                destructive: true);
+                isDestructive: true);
 
             if (result != MessageBoxResult.Yes)
             {
@@ -1201,7 +1223,7 @@ namespace 光泽度Pro
                 MessageBoxImage.Warning,
                 confirmText,
                 cancelText,
-                destructive: true);
+                isDestructive: true);
 
             if (result != MessageBoxResult.Yes)
             {

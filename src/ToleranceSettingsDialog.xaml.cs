@@ -65,8 +65,9 @@ namespace 光泽度Pro
                 ConfirmDialog.ShowMessage(this, 
                     _viewModel.CurrentLanguage == "zh" ? "输入错误" : "Input Error", 
                     _viewModel.CurrentLanguage == "zh" ? "请输入有效的数值" : "Please enter valid numbers", 
-                    icon: MessageBoxImage.Warning,
-                    confirmButtonText: _viewModel.CurrentLanguage == "zh" ? "知道了" : "OK");
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning,
+                    _viewModel.CurrentLanguage == "zh" ? "知道了" : "OK");
             }
         }
 

@@ -389,6 +389,17 @@ namespace 光泽度Pro.ViewModel
 
         public void ClearRecords()
         {
+            if (ActiveProductKind == ProductKind.Colorimeter)
+            {
+                // 色度计记录与标准品同在 ColorimeterMeasurements，只清除样品
+                foreach (var item in ColorimeterMeasurements.Where(item => item.Type != "standard").ToList())
+                {
+                    DeleteColorimeterMeasurement(item);
+                }
+
+                return;
+            }
+
             Measurements.Clear();
             LatestMeasurement = StandardMeasurement ?? CreateEmptyMeasurement();
             OnPropertyChanged(nameof(Measurements));
