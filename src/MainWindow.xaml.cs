@@ -1533,34 +1533,6 @@ namespace 光泽度Pro
             };
         }
 
-        private static string BuildUpdatePrompt(UpdateCheckResult checkResult, bool isChinese)
-        {
-            var manifest = checkResult.Manifest!;
-            var source = checkResult.SourceKind == UpdateSourceKind.Lan
-                ? (isChinese ? "局域网" : "LAN")
-                : (isChinese ? "广域网" : "WAN");
-            var notes = manifest.Notes.Count == 0
-                ? string.Empty
-                : Environment.NewLine + Environment.NewLine +
-                  (isChinese ? "更新内容：" : "Release notes:") +
-                  Environment.NewLine +
-                  string.Join(Environment.NewLine, manifest.Notes.Select(note => "- " + note));
-
-            if (!isChinese)
-            {
-                var forcedHintEn = manifest.Force || checkResult.IsCurrentVersionUnsupported
-                    ? Environment.NewLine + Environment.NewLine + "This update is required."
-                    : string.Empty;
-                return $"Current version: {checkResult.CurrentVersion}\nNew version: {manifest.Version}\nSource: {source}{forcedHintEn}{notes}\n\nDownload and install?";
-            }
-
-            var forcedHint = manifest.Force || checkResult.IsCurrentVersionUnsupported
-                ? Environment.NewLine + Environment.NewLine + (isChinese ? "此版本需要完成更新后继续使用。" : "This update is required.")
-                : string.Empty;
-
-            return $"当前版本：{checkResult.CurrentVersion}\n新版本：{manifest.Version}\n更新源：{source}{forcedHint}{notes}\n\n是否下载并安装？";
-        }
-
         private static string GetCurrentExecutablePath()
         {
             return Environment.ProcessPath

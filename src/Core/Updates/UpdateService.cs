@@ -84,7 +84,7 @@ public sealed class UpdateService : IDisposable
         }
 
         var downloadDirectory = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            UpdateSettings.ProgramDataDirectory,
             AppId,
             "updates",
             SanitizePathSegment(checkResult.Manifest.Version));
@@ -337,7 +337,7 @@ public sealed class UpdateService : IDisposable
         }
 
         var runnerDirectory = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            UpdateSettings.ProgramDataDirectory,
             AppId,
             "updater-runner",
             Guid.NewGuid().ToString("N"));

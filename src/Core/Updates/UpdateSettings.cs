@@ -28,8 +28,14 @@ public sealed class UpdateSettings
 
     public int AutoCheckIntervalHours { get; set; } = 24;
 
+    // %ProgramData%（Windows 上即公共应用数据目录）；未设置时取系统的公共应用数据目录
+    internal static string ProgramDataDirectory =>
+        Environment.GetEnvironmentVariable("ProgramData") is { Length: > 0 } programData
+            ? programData
+            : Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+
     public static string DefaultFilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+        ProgramDataDirectory,
         "DaltaRix",
         "update-settings.json");
 
