@@ -77,7 +77,7 @@ public partial class MainViewModel : ObservableObject, IDisposable,
     public async Task<InputBridgeOutputResult> SendCurrentInputBridgeDataAsync()
     {
         var context = BuildInputBridgeContext();
-        var result = await InputBridge.SendAsync(context, forceSend: true);
+        var result = await InputBridge.SendAsync(context, allowDuplicate: true);
         AutoSaveWorkspace();
         return result;
     }
@@ -379,7 +379,7 @@ public partial class MainViewModel : ObservableObject, IDisposable,
             return;
         }
 
-        _ = InputBridge.SendAsync(context, forceSend: false);
+        _ = InputBridge.SendAsync(context, allowDuplicate: false);
     }
 
     private void AddStandardFromMeasurement(MeasurementItem measurement)
