@@ -115,7 +115,7 @@ public static class CommonQcCsvExporter
         return value == default || value == DateTime.MinValue ? "" : value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
     }
 
-    private static void WriteCsvRow(TextWriter writer, params string[] fields)
+    internal static void WriteCsvRow(TextWriter writer, params string[] fields)
     {
         writer.WriteLine(string.Join(",", fields.Select(EscapeCsvField)));
     }

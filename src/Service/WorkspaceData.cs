@@ -142,5 +142,5 @@ public class ColorimeterMeasurementData
     public double DeltaECmc { get; set; }
     public double DeltaE94 { get; set; }
     public int RetestCount { get; set; }
-    public List<double>? Spectrum { get; set; }
+    public List<double>? Spectrum { get; set; } = new();
 }
