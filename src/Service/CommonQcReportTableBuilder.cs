@@ -68,7 +68,7 @@ public static class CommonQcReportTableBuilder
         return new CommonQcReportRow(record.Id, string.IsNullOrWhiteSpace(record.RecordType) ? "sample" : record.RecordType, record.Result.OverallStatus, values);
     }
 
-    private static string FormatValue(MeasurementValueData? value, CommonQcReportColumn column)
+    internal static string FormatValue(MeasurementValueData? value, CommonQcReportColumn column)
     {
         if (value is null)
         {

@@ -16,7 +16,7 @@ public sealed class DataServiceTests : IDisposable
         }
     }
 
-    private static MeasurementData Gloss(string id, string name, string type, string time, double a20, double a60, double a85, string status) => new()
+    internal static MeasurementData Gloss(string id, string name, string type, string time, double a20, double a60, double a85, string status) => new()
     {
         Id = id, Name = name, Type = type, Timestamp = time, Status = status,
         Angle20 = a20, Angle60 = a60, Angle85 = a85,
@@ -32,7 +32,7 @@ public sealed class DataServiceTests : IDisposable
     };
 
     // 与 MainViewModel.CreateWorkspaceData 一样：先填项目，再由 WorkspaceQcProjection 投影出通用质检数据。
-    private static ProjectData Project(string id, string name, ProductKind kind, Action<ProjectData> fill)
+    internal static ProjectData Project(string id, string name, ProductKind kind, Action<ProjectData> fill)
     {
         var key = ProductRegistry.ToKey(kind);
         var project = new ProjectData
