@@ -57,7 +57,7 @@ public sealed class ColorimeterHistoryViewModel : ObservableObject
         AddColumn("deltaE94", "ΔE94", nameof(ColorimeterMeasurementItem.DeltaE94), "色差", 82, "number", "{0:F3}");
         for (var index = 1; index <= 8; index++)
         {
-            AddColumn($"spectrum{index}", $"AS7341-{index}", $"Spectrum{index}", "光谱", 88, "number", "{0:F3}");
+            AddColumn($"spectrum_{index}", $"AS7341-{index}", $"Spectrum{index}", "光谱", 88, "number", "{0:F3}");
         }
         ApplyColumnPreset(DefaultPresetKey, notifySettingsChanged: false);
     }
@@ -247,7 +247,7 @@ public sealed class ColorimeterHistoryViewModel : ObservableObject
     {
         ["overview"] = new[] { "timestamp", "type", "name", "hex", "l", "a", "b", "deltaE00", "status" },
         ["quality"] = new[] { "timestamp", "name", "deltaL", "deltaA", "deltaB", "deltaE00", "formula", "status", "retest" },
-        ["research"] = new[] { "timestamp", "name", "illuminant", "observer", "x", "y", "z", "l", "a", "b", "c", "h", "hex", "rgbR", "rgbG", "rgbB", "spectrum1", "spectrum2", "spectrum3", "spectrum4", "spectrum5", "spectrum6", "spectrum7", "spectrum8" },
+        ["research"] = new[] { "timestamp", "name", "illuminant", "observer", "x", "y", "z", "l", "a", "b", "c", "h", "hex", "rgbR", "rgbG", "rgbB", "spectrum_1", "spectrum_2", "spectrum_3", "spectrum_4", "spectrum_5", "spectrum_6", "spectrum_7", "spectrum_8" },
         ["report"] = new[] { "timestamp", "name", "hex", "l", "a", "b", "deltaE00", "status" },
         ["all"] = Array.Empty<string>()
     };

@@ -322,6 +322,8 @@ namespace 光泽度Pro.ViewModel
                 computed,
                 _colorimeterDifference,
                 ColorimeterFormula,
+                ColorimeterIlluminantLabelFromCode(measurement.Light.LightTypeCode),
+                ColorimeterObserverLabelFromCode(measurement.Light.ObserverCode),
                 GetLocalizedString("标准样", "Standard"),
                 GetLocalizedString("未判定", "Not evaluated"),
                 GetLocalizedString("标准样", "Standard"),
