@@ -43,7 +43,7 @@ public sealed class ColorimeterRuntimeFrameHandler : IProductRuntimeFrameHandler
 
             if (colorimeterFrame is ColorimeterDeviceInfoFrame deviceInfo)
             {
-                string modelName = $"Colorimeter-{deviceInfo.ProductTypeCode}";
+                string modelName = parseResult.DeviceIdentity?.ModelName ?? $"Colorimeter-{deviceInfo.ProductTypeCode}";
                 _publishModel(modelName, "");
             }
         }

@@ -5,6 +5,8 @@ using static 光泽度Pro.Tests.TestBytes;
 
 namespace 光泽度Pro.Tests.Core;
 
+// 与设备测试共用注册表里的协议实例，不并行
+[Collection("设备协议")]
 public class ProductProtocolParseTests
 {
     private static ProductParseResult Parse(ProductKind kind, string hex)
