@@ -15,8 +15,6 @@ namespace 光泽度Pro.Service;
 /// </summary>
 public class EmailAuthService : IAuthService
 {
-    private const string DefaultApiBaseUrl = "https://api.lanritia.example";
-
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
@@ -27,8 +25,7 @@ public class EmailAuthService : IAuthService
     private readonly HttpClient _httpClient = new();
     private readonly string _sessionFilePath;
     private readonly string _loginHistoryFilePath;
-    private readonly string _configFilePath;
-    private readonly LanritiaAuthConfig _config;
+    private readonly LanritiaCloudEndpointConfig _config;
 
     public EmailAuthService()
     {
@@ -41,8 +38,7 @@ public class EmailAuthService : IAuthService
 
         _sessionFilePath = System.IO.Path.Combine(dataDirectory, "auth_session.json");
         _loginHistoryFilePath = System.IO.Path.Combine(dataDirectory, "auth_login_history.json");
-        _configFilePath = System.IO.Path.Combine(dataDirectory, "lanritia_auth_config.json");
-        _config = LoadConfig();
+        _config = LanritiaCloudEndpointConfig.Load();
     }
 
     public async Task<UserSession?> RestoreSessionAsync()
@@ -485,28 +481,6 @@ public class EmailAuthService : IAuthService
         var request = new HttpRequestMessage(method, BuildUri(path));
         request.Headers.TryAddWithoutValidation("Authorization", $"Bearer {accessToken}");
         return request;
-    }
-
-    private LanritiaAuthConfig LoadConfig()
-    {
-        try
-        {
-            if (File.Exists(_configFilePath))
-            {
-                var json = File.ReadAllText(_configFilePath, Encoding.UTF8);
-                var config = JsonSerializer.Deserialize<LanritiaAuthConfig>(json, JsonOptions);
-                if (!string.IsNullOrWhiteSpace(config?.ApiBaseUrl))
-                    return config;
-            }
-        }
-        catch
-        {
-        }
-
-        return new LanritiaAuthConfig
-        {
-            ApiBaseUrl = DefaultApiBaseUrl
-        };
     }
 
     private Uri BuildUri(string path)

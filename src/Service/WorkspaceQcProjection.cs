@@ -1,5 +1,4 @@
 using System.Globalization;
-using 光泽度Pro.Constants;
 using 光泽度Pro.Core.Products;
 using 光泽度Pro.Core.Products.Transmittance;
 using 光泽度Pro.Core.Qc;
