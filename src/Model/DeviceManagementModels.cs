@@ -61,6 +61,29 @@ namespace 光泽度Pro.Model
         };
     }
 
+    /// <summary>
+    /// 远程网关上线时公布的本机设备。
+    /// </summary>
+    public sealed class RemoteGatewayDevice
+    {
+        public string DeviceId { get; set; } = "";
+        public string ProductKind { get; set; } = "";
+        public string ModelName { get; set; } = "";
+        public string SerialNumber { get; set; } = "";
+        public string TransportKind { get; set; } = "";
+        public string TransportId { get; set; } = "";
+    }
+
+    /// <summary>
+    /// 远程客户端经云端转发给网关的命令（ping、read_device_info、measure_standard、measure_sample 等）。
+    /// </summary>
+    public sealed class RemoteDeviceCommand
+    {
+        public string RequestId { get; set; } = "";
+        public string DeviceId { get; set; } = "";
+        public string Command { get; set; } = "";
+    }
+
     public sealed class RemoteDeviceCommandResult
     {
         public bool Success { get; set; }

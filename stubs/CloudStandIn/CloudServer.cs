@@ -1,4 +1,4 @@
-// 云端替身的 HTTP 接口：邮箱验证码/密码登录、/api/me、微信绑定、我的设备、云同步记录。
+// 云端替身的接口：邮箱验证码/密码登录、/api/me、微信绑定、我的设备、云同步记录（HTTP），远程设备转发（WebSocket /ws/devices）。
 // 应答统一为 {code,msg,data}；用户、验证码、令牌、绑定设备和上传记录都只在内存里。
 using System.Text.Json.Nodes;
 
@@ -196,6 +196,20 @@ public static class CloudServer
                 var records = new JsonArray(user.Records.Select(item => item.Payload!.DeepClone()).ToArray());
                 return Ok(new JsonObject { ["records"] = records });
             }
+        });
+
+        app.UseWebSockets();
+        app.Map("/ws/devices", async (HttpContext context) =>
+        {
+            bool signedIn;
+            lock (store) signedIn = store.UserOf(context) != null;
+            if (!context.WebSockets.IsWebSocketRequest || !signedIn)
+            {
+                context.Response.StatusCode = signedIn ? 400 : 401;
+                return;
+            }
+            using var socket = await context.WebSockets.AcceptWebSocketAsync();
+            await store.Relay.RunAsync(socket);
         });
 
         return app;

@@ -1,4 +1,4 @@
-// 云端替身的内存数据：用户、待用验证码、访问令牌、微信绑定二维码、绑定设备和上传的质检记录。
+// 云端替身的内存数据：用户、待用验证码、访问令牌、微信绑定二维码、绑定设备、上传的质检记录和远程设备转发。
 // 调用方先锁住 CloudStore 实例再读写。
 using System.Text.Json.Nodes;
 
@@ -10,6 +10,7 @@ public sealed class CloudStore
     public Dictionary<string, string> Codes { get; } = new();
     public Dictionary<string, CloudUser> Tokens { get; } = new();
     public Dictionary<string, BindTicket> BindTickets { get; } = new();
+    public DeviceRelay Relay { get; } = new();
 
     /// <summary>验证码正确则用掉它。</summary>
     public bool TakeCode(string? email, string? code)
@@ -62,7 +63,7 @@ public sealed class CloudStore
         ["serialNumber"] = device.SerialNumber,
         ["firmwareVersion"] = device.FirmwareVersion,
         ["role"] = "owner",
-        ["online"] = false,
+        ["online"] = Relay.IsOnline(device.DeviceId),
         ["transportKind"] = device.TransportKind,
         ["transportId"] = device.TransportId
     };

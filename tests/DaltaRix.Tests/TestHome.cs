@@ -16,5 +16,6 @@ internal static class TestHome
             Directory.Delete(home, true);
         Directory.CreateDirectory(Path.Combine(home, "Documents"));
         Environment.SetEnvironmentVariable("HOME", home);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(home, true);
     }
 }
