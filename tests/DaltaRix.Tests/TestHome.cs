@@ -16,6 +16,9 @@ internal static class TestHome
             Directory.Delete(home, true);
         Directory.CreateDirectory(Path.Combine(home, "Documents"));
         Environment.SetEnvironmentVariable("HOME", home);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(home, true);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(home, true); } catch (IOException) { }
+        };
     }
 }
