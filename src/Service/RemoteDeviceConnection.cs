@@ -71,18 +71,19 @@ public abstract class RemoteDeviceConnection
 
         _socket = null;
         _cancellation?.Cancel();
+        OnClosed(DisconnectedStatus);
+        StatusChanged?.Invoke(DisconnectedStatus);
         try
         {
+            // 不回到调用线程：程序退出时界面线程在 Dispose 中同步等待本方法
             if (socket.State == WebSocketState.Open)
-                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).ConfigureAwait(false);
         }
         catch
         {
         }
 
         socket.Dispose();
-        OnClosed(DisconnectedStatus);
-        StatusChanged?.Invoke(DisconnectedStatus);
     }
 
     protected static Task SendAsync(ClientWebSocket socket, object message)

@@ -140,7 +140,11 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
 
             var project = FindOrCreateCloudProject(record);
             var state = GetOrCreateProjectState(project);
-            var existing = state.Measurements.FirstOrDefault(item =>
+            // 云端的标准品记录归入 Standards，其余归入 Measurements
+            var target = string.Equals(record.MeasurementType, "standard", StringComparison.OrdinalIgnoreCase)
+                ? state.Standards
+                : state.Measurements;
+            var existing = target.FirstOrDefault(item =>
                 string.Equals(item.Id, record.RecordId, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(item.CloudId, record.RecordId, StringComparison.OrdinalIgnoreCase));
             if (existing is not null)
@@ -149,7 +153,7 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
                 continue;
             }
 
-            state.Measurements.Insert(0, ToMeasurementItem(record));
+            target.Insert(0, ToMeasurementItem(record));
             added++;
             if (project.IsActive)
             {
