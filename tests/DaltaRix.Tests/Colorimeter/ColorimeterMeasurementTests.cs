@@ -31,7 +31,7 @@ public class ColorimeterMeasurementTests
         public void Receive(byte[] reply) => _handler.Handle(_protocol.Parse(reply), reply);
     }
 
-    private static ColorimeterMeasurementItem Record(
+    internal static ColorimeterMeasurementItem Record(
         List<ColorimeterMeasurementItem> records,
         ColorimeterMeasureFrame frame,
         ColorimeterColorDifference? difference)

@@ -76,16 +76,26 @@ public class SerialDeviceTests
     }
 
     [Fact]
-    public async Task Colorimeter_connect_and_usb_sample_measure_give_model_and_xyz()
+    public async Task Colorimeter_connect_then_standard_and_sample_measures_give_model_xyz_and_records()
     {
         await using var link = await DeviceLink.StartAsync("colorimeter", "--model", "BSL-20", "--serial", "CS00000001", "X=41.24", "Y=21.26", "Z=1.93");
         using var inbox = new Inbox();
         using var coordinator = await ConnectAsync(link, ProductKind.Colorimeter, inbox, "BSL-20");
 
+        await coordinator.SendRawDataAsync(ColorimeterProtocol.WrapUsbCommand(coordinator.BuildColorimeterStandardMeasureCommand()));
+        var standard = await inbox.WaitFor<ColorimeterMeasureFrame>(f => f.SampleKind == ColorimeterSampleKind.Standard);
         await coordinator.SendRawDataAsync(ColorimeterProtocol.WrapUsbCommand(coordinator.BuildColorimeterSampleMeasureCommand()));
-        var frame = await inbox.WaitFor<ColorimeterMeasureFrame>(_ => true);
-        Assert.Equal(ColorimeterSampleKind.Sample, frame.SampleKind);
+        var frame = await inbox.WaitFor<ColorimeterMeasureFrame>(f => f.SampleKind == ColorimeterSampleKind.Sample);
         Assert.Equal((41.24, 21.26, 1.93), (Math.Round(frame.Xyz.X, 2), Math.Round(frame.Xyz.Y, 2), Math.Round(frame.Xyz.Z, 2)));
+
+        // 记录：同一颜色对标准样 ΔE = 0，按容差判合格，名称接着标准样
+        var records = new List<ColorimeterMeasurementItem>();
+        Colorimeter.ColorimeterMeasurementTests.Record(records, standard, null);
+        var difference = ColorimetryCalculator.Compare(
+            ColorimeterMeasurementRecordFactory.ComputeColor(standard), ColorimeterMeasurementRecordFactory.ComputeColor(frame), 1.0, "dE*00");
+        var sample = Colorimeter.ColorimeterMeasurementTests.Record(records, frame, difference);
+        Assert.Equal(("SMP_001", "PASS", 0.0), (sample.Name, sample.Status, sample.DeltaE00));
+        Assert.Equal(53.233, sample.L, 3);
     }
 
     [Fact]
