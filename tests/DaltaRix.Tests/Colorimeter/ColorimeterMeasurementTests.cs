@@ -7,7 +7,7 @@ namespace 光泽度Pro.Tests.Colorimeter;
 
 public class ColorimeterMeasurementTests
 {
-    // C4 标准样 / 样品（D65/10°，光字节 0x29）；样品即 GAPS §3.4 的帧：XYZ 41.24/21.26/1.93，通道 40…66
+    // C4 标准样 / 样品（D65/10°，光字节 0x29）；样品：XYZ 41.24/21.26/1.93，通道 40…66
     private const string StandardC4 = "C4 01 00 29 00 00 00 00 28 42 00 00 38 42 00 00 48 42 00 00 58 42 00 00 68 42 00 00 70 42 00 00 78 42 00 00 80 42 00 00 20 42 00 00 A8 41 00 00 00 40 FF 00";
     private const string SampleC4 = "C4 02 00 29 00 00 00 00 20 42 00 00 34 42 00 00 48 42 00 00 5C 42 00 00 70 42 00 00 78 42 00 00 80 42 00 00 84 42 C3 F5 24 42 7B 14 AA 41 3D 0A F7 3F FF 00";
 
