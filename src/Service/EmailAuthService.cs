@@ -675,7 +675,7 @@ public class EmailAuthService : IAuthService
         return property.ValueKind == JsonValueKind.Object ? property : fallback;
     }
 
-    private static void EnsureApiCodeOk(string json)
+    internal static void EnsureApiCodeOk(string json)
     {
         if (string.IsNullOrWhiteSpace(json))
             return;
@@ -693,7 +693,7 @@ public class EmailAuthService : IAuthService
         throw new InvalidOperationException(message);
     }
 
-    private static string ParseApiError(string json, string fallback)
+    internal static string ParseApiError(string json, string fallback)
     {
         if (string.IsNullOrWhiteSpace(json))
             return fallback;
