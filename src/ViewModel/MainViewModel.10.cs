@@ -516,11 +516,11 @@ public partial class MainViewModel : ObservableObject, IDisposable,
 
         ApplyAngleValue(_pendingV3Measurement, angle, message);
         _pendingV3Angles.Add(angle);
-        SchedulePendingV3VisibilityRefresh();
         if (_pendingCaptureTarget == MeasurementCaptureTarget.Sample)
         {
             ApplyStatus(_pendingV3Measurement, angle);
         }
+        SchedulePendingV3VisibilityRefresh();
     }
 
     private void SchedulePendingV3VisibilityRefresh()
