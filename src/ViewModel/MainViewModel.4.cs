@@ -542,6 +542,12 @@ namespace 光泽度Pro.ViewModel
                 return;
             }
 
+            if (ActiveProductKind == ProductKind.Colorimeter)
+            {
+                CommonMeasurementHistory.ApplyColumnSettings(
+                    ColorimeterHistory.CreateColumnSettingsSnapshot(),
+                    ColorimeterHistory.SelectedColumnPresetKey);
+            }
             SaveActiveProjectState();
             AutoSaveWorkspace();
         }

@@ -314,7 +314,9 @@ namespace 光泽度Pro.ViewModel
             else
             {
                 _colorimeterSampleColor = computed;
-                RefreshColorimeterDifference();
+                _colorimeterDifference = _colorimeterStandardColor != null
+                    ? ColorimetryCalculator.Compare(_colorimeterStandardColor, computed, ColorimeterTolerance, ColorimeterFormula)
+                    : null;
             }
 
             var result = ColorimeterMeasurementRecordFactory.Build(
