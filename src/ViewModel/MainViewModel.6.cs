@@ -70,12 +70,16 @@ public partial class MainViewModel : ObservableObject
             ? runtimeState.Measurements.FirstOrDefault() ??
               runtimeState.Standards.FirstOrDefault() ??
               CreateEmptyMeasurement()
-            : ToMeasurementItem(projectData.LatestMeasurement);
+            : runtimeState.Measurements.Concat(runtimeState.Standards)
+                  .FirstOrDefault(item => !string.IsNullOrWhiteSpace(item.Id) && item.Id == projectData.LatestMeasurement.Id) ??
+              ToMeasurementItem(projectData.LatestMeasurement);
         ColorimeterMeasurementData? latestColorimeterMeasurement = projectData.ColorimeterData?.LatestMeasurement;
         result.LatestColorimeterMeasurement = latestColorimeterMeasurement is not null &&
                                               (!string.IsNullOrWhiteSpace(latestColorimeterMeasurement.Id) ||
                                                !string.IsNullOrWhiteSpace(latestColorimeterMeasurement.Timestamp))
-            ? ToColorimeterMeasurementItem(latestColorimeterMeasurement)
+            ? runtimeState.ColorimeterMeasurements
+                  .FirstOrDefault(item => !string.IsNullOrWhiteSpace(item.Id) && item.Id == latestColorimeterMeasurement.Id) ??
+              ToColorimeterMeasurementItem(latestColorimeterMeasurement)
             : runtimeState.ColorimeterMeasurements.FirstOrDefault();
         return result;
     }
