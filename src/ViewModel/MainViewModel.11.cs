@@ -95,6 +95,9 @@ namespace 光泽度Pro.ViewModel
             OnPropertyChanged(nameof(ConnectedLabel));
             OnPropertyChanged(nameof(DeviceConnectionLabel));
             OnPropertyChanged(nameof(DevicePickerPlaceholder));
+            OnPropertyChanged(nameof(MyDevicesTitle));
+            OnPropertyChanged(nameof(RemoteConnectLabel));
+            OnPropertyChanged(nameof(RemoteDisconnectLabel));
             OnPropertyChanged(nameof(ConnectionStatusText));
             OnPropertyChanged(nameof(ConnectionHintText));
             RefreshCommonDeviceInfo();
