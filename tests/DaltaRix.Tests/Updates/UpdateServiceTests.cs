@@ -36,7 +36,7 @@ public sealed class UpdateServiceTests : IDisposable
             $$"""{ "mode": "Auto", "lanBaseUrl": "{{baseUrl}}", "wanBaseUrl": "https://127.0.0.1:{{port}}/ota" }""");
     }
 
-    internal static byte[] Zip(params (string Name, string Text)[] entries)
+    private static byte[] Zip(params (string Name, string Text)[] entries)
     {
         using var stream = new MemoryStream();
         using (var archive = new ZipArchive(stream, ZipArchiveMode.Create))
