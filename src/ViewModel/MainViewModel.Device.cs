@@ -314,9 +314,7 @@ namespace 光泽度Pro.ViewModel
             else
             {
                 _colorimeterSampleColor = computed;
-                _colorimeterDifference = _colorimeterStandardColor != null
-                    ? ColorimetryCalculator.Compare(_colorimeterStandardColor, computed, ColorimeterTolerance, ColorimeterFormula)
-                    : null;
+                ComputeColorimeterDifference();
             }
 
             var result = ColorimeterMeasurementRecordFactory.Build(
@@ -430,10 +428,16 @@ namespace 光泽度Pro.ViewModel
 
         private void RefreshColorimeterDifference()
         {
+            ComputeColorimeterDifference();
+            UpdateLatestColorimeterSampleEvaluation();
+        }
+
+        // 新样品只算自己的色差，不改写之前样品的判定
+        private void ComputeColorimeterDifference()
+        {
             _colorimeterDifference = _colorimeterStandardColor != null && _colorimeterSampleColor != null
                 ? ColorimetryCalculator.Compare(_colorimeterStandardColor, _colorimeterSampleColor, ColorimeterTolerance, ColorimeterFormula)
                 : null;
-            UpdateLatestColorimeterSampleEvaluation();
         }
 
         private void UpdateLatestColorimeterSampleEvaluation()
