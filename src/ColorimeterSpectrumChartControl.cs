@@ -314,7 +314,7 @@ public sealed class ColorimeterSpectrumChartControl : FrameworkElement
     private void DrawSeries(DrawingContext drawingContext, Rect plot, IReadOnlyList<double> values, int count, double maxValue, Pen pen)
     {
         var points = new List<Point>();
-        for (var index = 0; index < count; index++)
+        for (var index = 0; index < count && index < values.Count; index++)
         {
             if (index < _viewStart - 0.01 || index > _viewEnd + 0.01)
             {
