@@ -20,8 +20,11 @@ public sealed class CsvOutputChannel : IInputBridgeOutputChannel
         try
         {
             var filePath = ResolveFilePath(settings.CsvFilePath);
-            var directory = Path.GetDirectoryName(filePath)!;
-            Directory.CreateDirectory(directory);
+            var directory = Path.GetDirectoryName(filePath);
+            if (!string.IsNullOrEmpty(directory))
+            {
+                Directory.CreateDirectory(directory);
+            }
 
             var isNewFile = !File.Exists(filePath);
             using var writer = new StreamWriter(filePath, true, new UTF8Encoding(true));
