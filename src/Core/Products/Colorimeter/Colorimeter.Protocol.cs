@@ -402,7 +402,7 @@ public sealed class ColorimeterProtocol
         {
             0xc5 => second is not (0x81 or 0x82 or 0x83 or 0x84 or 0x85),
             0xc6 or 0xc7 => second is not (0x80 or 0x81 or 0x82),
-            _ => false
+            _ => GetCandidateLengths(command).Any() && buffer.Count >= GetCandidateLengths(command).Max()
         };
     }
 
