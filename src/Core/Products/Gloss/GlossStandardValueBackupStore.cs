@@ -19,6 +19,7 @@ public sealed record GlossStandardValueBackup(
 public sealed class GlossStandardValueBackupStore
 {
     private readonly string _filePath;
+    private bool _lastLoadFailed;
 
     public GlossStandardValueBackupStore()
     {
@@ -58,7 +59,11 @@ public sealed class GlossStandardValueBackupStore
             info.StandardValue,
             DateTime.Now);
         backups[deviceKey] = backup;
-        Save(backups);
+        if (!_lastLoadFailed)
+        {
+            Save(backups);
+        }
+
         return backup;
     }
 
@@ -81,6 +86,7 @@ public sealed class GlossStandardValueBackupStore
 
     private Dictionary<string, GlossStandardValueBackup> Load()
     {
+        _lastLoadFailed = false;
         try
         {
             if (!File.Exists(_filePath))
@@ -96,6 +102,7 @@ public sealed class GlossStandardValueBackupStore
         }
         catch
         {
+            _lastLoadFailed = true;
             return new Dictionary<string, GlossStandardValueBackup>(StringComparer.OrdinalIgnoreCase);
         }
     }
