@@ -261,7 +261,7 @@ public sealed class TglProtocol : IProductProtocol
             return false;
         }
 
-        var frameLength = _buffer.Count >= D391StatisticsMeasureLength && _buffer[4] == 0x03
+        var frameLength = _buffer[4] == 0x03
             ? D391StatisticsMeasureLength
             : D391SingleMeasureLength;
 
