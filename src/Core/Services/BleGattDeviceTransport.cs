@@ -65,7 +65,7 @@ public sealed class BleGattDeviceTransport : IDeviceTransport, IDisposable
     public DeviceTransportKind Kind => DeviceTransportKind.BluetoothLe;
     public string Id => _deviceId;
     public string DisplayName => _displayName;
-    public bool IsConnected => _writeCharacteristic != null && _notifyCharacteristic != null;
+    public bool IsConnected => _isConnected && _writeCharacteristic != null && _notifyCharacteristic != null;
 
     public static async Task<IReadOnlyList<DeviceTransportDescriptor>> FindDevicesAsync()
     {
@@ -215,6 +215,7 @@ public sealed class BleGattDeviceTransport : IDeviceTransport, IDisposable
             if (_service == null)
             {
                 LogBleDebug("connect failed: service FFE0 not found");
+                DisconnectCore(false);
                 ErrorOccurred?.Invoke("蓝牙服务发现失败: 未找到 FFE0 服务，请确认设备蓝牙已开启并保持在附近");
                 ConnectionStatusChanged?.Invoke(false);
                 return false;
@@ -240,6 +241,7 @@ public sealed class BleGattDeviceTransport : IDeviceTransport, IDisposable
             {
                 LogBleDebug(
                     $"connect failed: characteristic missing write={_writeCharacteristic != null} notify={_notifyCharacteristic != null}");
+                DisconnectCore(false);
                 ErrorOccurred?.Invoke("蓝牙特征不完整，未找到 FFE1 写入或 FFE2 通知特征");
                 ConnectionStatusChanged?.Invoke(false);
                 return false;
@@ -266,6 +268,7 @@ public sealed class BleGattDeviceTransport : IDeviceTransport, IDisposable
             if (status != GattCommunicationStatus.Success)
             {
                 LogBleDebug($"connect failed: notify subscribe status={status}");
+                DisconnectCore(false);
                 ErrorOccurred?.Invoke($"蓝牙通知订阅失败: {status}");
                 ConnectionStatusChanged?.Invoke(false);
                 return false;
@@ -279,6 +282,7 @@ public sealed class BleGattDeviceTransport : IDeviceTransport, IDisposable
         catch (Exception ex)
         {
             LogBleDebug($"connect exception id={_deviceId} name={_displayName} type={ex.GetType().Name} hresult=0x{ex.HResult:X8} message={ex.Message}");
+            DisconnectCore(false);
             ErrorOccurred?.Invoke("蓝牙连接失败: " + ex.Message);
             ConnectionStatusChanged?.Invoke(false);
             return false;
@@ -625,6 +629,13 @@ public sealed class BleGattDeviceTransport : IDeviceTransport, IDisposable
         if (completed != task)
         {
             LogBleDebug($"connect stage timeout: {stage} after {actualTimeout.TotalSeconds:0.#}s");
+            _ = task.ContinueWith(
+                static lateTask =>
+                {
+                    if (lateTask.IsCompletedSuccessfully && lateTask.Result is IDisposable disposable)
+                        disposable.Dispose();
+                },
+                TaskScheduler.Default);
             throw new TimeoutException($"BLE {stage} timeout after {actualTimeout.TotalSeconds:0.#}s");
         }
 
@@ -668,8 +679,9 @@ public sealed class BleGattDeviceTransport : IDeviceTransport, IDisposable
     {
         var message = ex.Message ?? string.Empty;
         return ex.HResult == 0
-               || message.Contains("Success", StringComparison.OrdinalIgnoreCase)
-               || message.Contains("Succeed", StringComparison.OrdinalIgnoreCase);
+               || (!message.Contains("unsuccess", StringComparison.OrdinalIgnoreCase)
+                   && (message.Contains("Success", StringComparison.OrdinalIgnoreCase)
+                       || message.Contains("Succeed", StringComparison.OrdinalIgnoreCase)));
     }
 
     private static async Task<IReadOnlyList<DeviceTransportDescriptor>> ScanAdvertisementsAsync(int scanMilliseconds = 3500)
@@ -973,6 +985,11 @@ public sealed class BleGattDeviceTransport : IDeviceTransport, IDisposable
         {
             _isConnected = true;
             ConnectionStatusChanged?.Invoke(true);
+        }
+        else if (sender.ConnectionStatus == BluetoothConnectionStatus.Disconnected && _isConnected)
+        {
+            _isConnected = false;
+            ConnectionStatusChanged?.Invoke(false);
         }
     }
 
