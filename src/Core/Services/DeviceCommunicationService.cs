@@ -484,7 +484,7 @@ namespace 光泽度Pro.Core.Services
                     return false;
                 }
 
-                matchedResponse = true;
+                matchedResponse = false;
                 foreach (var parsedFrame in _glossQtFrameParser.Feed(actualData))
                 {
                     LogSerialDebug($"QT RX cmd=0x{parsedFrame.Command:X2} sub=0x{parsedFrame.SubCommand:X2} len={parsedFrame.Body.Length} crc={parsedFrame.CrcValid?.ToString() ?? "n/a"}");
@@ -493,6 +493,7 @@ namespace 光泽度Pro.Core.Services
                         continue;
                     }
 
+                    matchedResponse = true;
                     pending = request;
                     frame = parsedFrame;
                     _pendingGlossQtRequest = null;
