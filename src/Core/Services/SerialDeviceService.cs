@@ -64,7 +64,7 @@ public class SerialDeviceService : DeviceProtocolBase, ISerialDeviceService
             var frames = ReceiveData(buffer);
             foreach (var frame in frames)
             {
-                Application.Current.Dispatcher.Invoke(() =>
+                Application.Current.Dispatcher.BeginInvoke(() =>
                 {
                     FrameReceived?.Invoke(this, frame);
                 });
