@@ -38,7 +38,15 @@ public sealed class WifiTcpDeviceTransport : IDeviceTransport
             DisconnectCore(raiseEvent: false);
             var client = new TcpClient { NoDelay = true };
             using var timeoutCts = new CancellationTokenSource(ConnectTimeout);
-            await client.ConnectAsync(_host, _port).WaitAsync(timeoutCts.Token);
+            try
+            {
+                await client.ConnectAsync(_host, _port).WaitAsync(timeoutCts.Token);
+            }
+            catch
+            {
+                client.Dispose();
+                throw;
+            }
             var stream = client.GetStream();
             var readCts = new CancellationTokenSource();
 
@@ -137,7 +145,16 @@ public sealed class WifiTcpDeviceTransport : IDeviceTransport
         }
         finally
         {
-            DisconnectCore(raiseEvent: true);
+            bool isCurrent;
+            lock (_lockObject)
+            {
+                isCurrent = ReferenceEquals(_stream, stream);
+            }
+
+            if (isCurrent)
+            {
+                DisconnectCore(raiseEvent: true);
+            }
         }
     }
 
