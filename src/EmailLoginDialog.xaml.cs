@@ -30,7 +30,6 @@ namespace 光泽度Pro
             _requestCodeAsync = requestCodeAsync;
             Title = title;
             TitleText.Text = title;
-            HintText.Text = hint;
 
             foreach (var recentEmail in recentEmails ?? Array.Empty<string>())
             {
@@ -44,6 +43,7 @@ namespace 光泽度Pro
 
             EmailComboBox.Focus();
             ApplyMode();
+            HintText.Text = hint;
         }
 
         private async void RequestCode_Click(object sender, RoutedEventArgs e)
