@@ -125,7 +125,7 @@ namespace 光泽度Pro
             }
 
             var thickness = Math.Min(StrokeThickness, Math.Min(ActualWidth, ActualHeight) / 2);
-            var radius = Math.Max(0, Math.Min((ActualWidth - thickness) / 2, ActualHeight - thickness / 2));
+            var radius = Math.Max(0, Math.Min((ActualWidth - thickness) / 2, ActualHeight - thickness));
 
             if (radius <= 0)
             {
