@@ -158,7 +158,7 @@ namespace 光泽度Pro.Service
             JsonElement array = TryGetArray(data, "devices", default);
             if (array.ValueKind != JsonValueKind.Array)
             {
-                array = TryGetArray(root, "devices", default);
+                array = TryGetArray(root, "devices", TryGetArray(root, "data", default));
             }
 
             if (array.ValueKind != JsonValueKind.Array && data.ValueKind == JsonValueKind.Array)
