@@ -67,6 +67,7 @@ namespace 光泽度Pro.Service
         private SerialPort _serialPort;
         private System.Timers.Timer _connectionTimer;
         private bool _disposed = false;
+        private volatile bool _readingResponse;
 
         // CH340驱动参数
         private const int CH340_VID = 0x1A86;
@@ -195,6 +196,7 @@ namespace 光泽度Pro.Service
 
         public string ReadResponse(int timeoutMs = 1000)
         {
+            _readingResponse = true;
             try
             {
                 if (_serialPort?.IsOpen ?? false)
@@ -211,6 +213,10 @@ namespace 光泽度Pro.Service
             {
                 ErrorOccurred?.Invoke($"读取响应失败: {ex.Message}");
             }
+            finally
+            {
+                _readingResponse = false;
+            }
 
             return null;
         }
@@ -223,7 +229,7 @@ namespace 光泽度Pro.Service
         {
             try
             {
-                if ((_serialPort?.IsOpen ?? false) && _serialPort.BytesToRead > 0)
+                if (!_readingResponse && (_serialPort?.IsOpen ?? false) && _serialPort.BytesToRead > 0)
                 {
                     string data = _serialPort.ReadExisting();
                     DataReceived?.Invoke(data);
