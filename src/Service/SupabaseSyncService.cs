@@ -23,6 +23,7 @@ namespace 光泽度Pro.Service
 
         private readonly SupabaseAuthConfig _config;
         private readonly HttpClient _httpClient = new();
+        private string? _configError;
 
         public SupabaseSyncService()
         {
@@ -39,6 +40,11 @@ namespace 光泽度Pro.Service
             if (string.IsNullOrWhiteSpace(session.UserId) || string.IsNullOrWhiteSpace(session.AccessToken))
             {
                 return SyncResult.Failure("请先登录后再同步");
+            }
+
+            if (_configError != null)
+            {
+                return SyncResult.Failure(_configError);
             }
 
             try
@@ -198,8 +204,9 @@ namespace 光泽度Pro.Service
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                _configError = "云同步配置读取失败：" + ex.Message;
             }
 
             return new SupabaseAuthConfig
