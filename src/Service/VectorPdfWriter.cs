@@ -22,7 +22,8 @@ namespace 光泽度Pro.Service
             var offsets = new List<long> { 0L };
             var embeddedFont = EmbeddedPdfFont.LoadDefault(pages.Select(page => page.SearchableText));
 
-            WriteAscii(stream, "%PDF-1.4\n%âãÏÓ\n");
+            var header = Encoding.Latin1.GetBytes("%PDF-1.4\n%âãÏÓ\n");
+            stream.Write(header, 0, header.Length);
             WriteObject(stream, offsets, 1, "<< /Type /Catalog /Pages 2 0 R >>");
             var pageObjectRefs = string.Join(" ", Enumerable.Range(0, pages.Count).Select(i => $"{9 + i * 2} 0 R"));
             WriteObject(stream, offsets, 2, $"<< /Type /Pages /Count {pages.Count} /Kids [{pageObjectRefs}] >>");
