@@ -345,7 +345,7 @@ namespace 光泽度Pro
 
             var points = values
                 .Select((value, index) => ToPoint(plot, value, index))
-                .Where(point => point.X >= plot.Left - 18 && point.X <= plot.Right + 18)
+                .Where(point => double.IsFinite(point.Y) && point.X >= plot.Left - 18 && point.X <= plot.Right + 18)
                 .ToList();
             if (points.Count == 0)
             {
@@ -523,6 +523,10 @@ namespace 光泽度Pro
                 if (value is double number && double.IsFinite(number))
                 {
                     list.Add(number);
+                }
+                else
+                {
+                    list.Add(double.NaN);
                 }
             }
 
