@@ -483,12 +483,24 @@ namespace 光泽度Pro.ViewModel
 
             var measurement = Measurements.FirstOrDefault(item =>
                 string.Equals(item.Id, record.Id, StringComparison.OrdinalIgnoreCase));
-            if (measurement is null)
+            var standard = measurement is null
+                ? Standards.FirstOrDefault(item =>
+                    string.Equals(item.Id, record.Id, StringComparison.OrdinalIgnoreCase))
+                : null;
+            if (measurement is null && standard is null)
             {
                 return false;
             }
 
-            DeleteMeasurement(measurement);
+            if (standard is not null)
+            {
+                DeleteStandard(standard);
+            }
+            else
+            {
+                DeleteMeasurement(measurement!);
+            }
+
             RefreshHistoryView();
             RefreshCommonQcViewModels();
             return true;
