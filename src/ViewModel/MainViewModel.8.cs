@@ -132,7 +132,7 @@ namespace 光泽度Pro.ViewModel
                     LastConnectionError);
             }
 
-            var measurement = await WaitForMeasurementResultAsync(previousId, TimeSpan.FromSeconds(8)) ?? LatestMeasurement;
+            var measurement = await WaitForMeasurementResultAsync(previousId, TimeSpan.FromSeconds(8));
             if (measurement == null)
             {
                 return RemoteDeviceCommandResult.Fail(command.RequestId, command.DeviceId, "Measurement result was not returned.");
@@ -156,7 +156,7 @@ namespace 光泽度Pro.ViewModel
                     LastConnectionError);
             }
 
-            var measurement = await WaitForColorimeterMeasurementResultAsync(previousId, TimeSpan.FromSeconds(8)) ?? LatestColorimeterMeasurement;
+            var measurement = await WaitForColorimeterMeasurementResultAsync(previousId, TimeSpan.FromSeconds(8));
             if (measurement == null)
             {
                 return RemoteDeviceCommandResult.Fail(command.RequestId, command.DeviceId, "Colorimeter measurement result was not returned.");
@@ -179,11 +179,12 @@ namespace 光泽度Pro.ViewModel
 
                 if (!_deviceCommandSession.IsInFlight && latest != null)
                 {
-                    return latest;
+                    return null;
                 }
             }
 
-            return LatestMeasurement;
+            var last = LatestMeasurement;
+            return last != null && !string.Equals(last.Id, previousId, StringComparison.Ordinal) ? last : null;
         }
 
         private async Task<ColorimeterMeasurementItem?> WaitForColorimeterMeasurementResultAsync(string previousId, TimeSpan timeout)
@@ -200,11 +201,12 @@ namespace 光泽度Pro.ViewModel
 
                 if (!_deviceCommandSession.IsInFlight && latest != null)
                 {
-                    return latest;
+                    return null;
                 }
             }
 
-            return LatestColorimeterMeasurement;
+            var last = LatestColorimeterMeasurement;
+            return last != null && !string.Equals(last.Id, previousId, StringComparison.Ordinal) ? last : null;
         }
 
         private JsonObject BuildRemoteDeviceInfoPayload()
