@@ -103,8 +103,10 @@ public sealed class WorkspaceCoordinator : IDisposable
                 _saveSemaphore.Release();
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            System.Diagnostics.Trace.TraceError($"Save failed: {ex}");
+            RequestAutoSave();
         }
     }
 
@@ -144,8 +146,10 @@ public sealed class WorkspaceCoordinator : IDisposable
                 {
                     _dataService.SaveWorkspace(workspace);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    System.Diagnostics.Trace.TraceError($"Auto-save failed: {ex}");
+                    _autoSaveTimer.Dispatcher.BeginInvoke(new Action(RequestAutoSave));
                 }
                 finally
                 {
