@@ -265,7 +265,7 @@ public partial class MeasurementHistoryPanel : UserControl
 
     private void HistoryDataGrid_ContextMenuOpening(object sender, ContextMenuEventArgs e)
     {
-        bool isKeyboardTriggered = Mouse.RightButton != MouseButtonState.Pressed;
+        bool isKeyboardTriggered = e.CursorLeft < 0 && e.CursorTop < 0;
         if ((!_canOpenRowContextMenu && !isKeyboardTriggered) || GetSelectedRecord() is null)
         {
             e.Handled = true;
