@@ -49,6 +49,10 @@ namespace 光泽度Pro.Views.InputBridge
             _foregroundWindowTimer.Stop();
             _foregroundWindowTimer.Tick -= ForegroundWindowTimer_Tick;
             _viewModel.PropertyChanged -= ViewModel_PropertyChanged;
+            if (DialogResult != true)
+            {
+                _viewModel.ApplySettings(_originalSettings);
+            }
         }
 
         private void ForegroundWindowTimer_Tick(object? sender, EventArgs e)
