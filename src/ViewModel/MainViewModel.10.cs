@@ -32,7 +32,7 @@ public partial class MainViewModel : ObservableObject, IDisposable,
             return;
         }
 
-        Application.Current.Dispatcher.Invoke(() => ApplyTransmittanceIdentity(message));
+        Application.Current.Dispatcher.BeginInvoke(() => ApplyTransmittanceIdentity(message));
     }
 
     public void Receive(TransmittanceDataMessage message)
@@ -43,7 +43,7 @@ public partial class MainViewModel : ObservableObject, IDisposable,
             return;
         }
 
-        Application.Current.Dispatcher.Invoke(() => ApplyTransmittanceMeasurement(message));
+        Application.Current.Dispatcher.BeginInvoke(() => ApplyTransmittanceMeasurement(message));
     }
 
     public InputBridgeContext BuildInputBridgeContext()

@@ -167,7 +167,7 @@ public partial class MainViewModel : ObservableObject,
             return;
         }
 
-        Application.Current.Dispatcher.Invoke(() => ApplyGlossMeasurement(message));
+        Application.Current.Dispatcher.BeginInvoke(() => ApplyGlossMeasurement(message));
     }
 
     private void ApplyGlossMeasurement(GlossDataMessage message)

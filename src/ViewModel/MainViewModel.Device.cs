@@ -234,7 +234,7 @@ namespace 光泽度Pro.ViewModel
 
         private void OnModelReceived(string model)
         {
-            Application.Current.Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.BeginInvoke(() =>
             {
                 Device.Model = model;
                 CurrentDevice.ModelName = model;
@@ -243,7 +243,7 @@ namespace 光泽度Pro.ViewModel
 
         private void OnColorimeterFrameReceived(Core.Products.Colorimeter.ColorimeterParsedFrame frame)
         {
-            Application.Current.Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.BeginInvoke(() =>
             {
                 if (frame is Core.Products.Colorimeter.ColorimeterDeviceInfoFrame deviceInfo)
                 {
@@ -465,7 +465,7 @@ namespace 光泽度Pro.ViewModel
         {
             if (Application.Current?.Dispatcher != null && !Application.Current.Dispatcher.CheckAccess())
             {
-                Application.Current.Dispatcher.Invoke(() => AddColorimeterEventLog(direction, message, level));
+                Application.Current.Dispatcher.BeginInvoke(() => AddColorimeterEventLog(direction, message, level));
                 return;
             }
 
@@ -557,7 +557,7 @@ namespace 光泽度Pro.ViewModel
         // IRecipient 接口实现
         public void Receive(DeviceIdentifiedMessage message)
         {
-            Application.Current.Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.BeginInvoke(() =>
             {
                 var deviceModel = message.ModelName;
                 Device.Model = deviceModel;
