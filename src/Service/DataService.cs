@@ -38,7 +38,7 @@ public partial class DataService
     private string ProjectsDirectory => Path.Combine(_dataDirectory, ProjectsFolderName);
 
     /// <summary>
-    /// 读取工作区；文件不存在或无法读取时返回 null（由调用方创建默认工作区）。
+    /// 读取工作区；文件不存在或无法读取时返回 null（由调用方创建默认工作区），读不出的文件另存为 workspace.json.unreadable。
     /// </summary>
     public WorkspaceData? LoadWorkspace()
     {
@@ -56,6 +56,8 @@ public partial class DataService
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
             {
+                // 读不出的存档另存一份，随后保存的默认工作区不会把它覆盖掉
+                File.Copy(WorkspaceFilePath, WorkspaceFilePath + ".unreadable", overwrite: true);
                 return null;
             }
         }

@@ -100,6 +100,7 @@ public sealed class DataServiceTests : IDisposable
         Directory.CreateDirectory(_folder);
         File.WriteAllText(Path.Combine(_folder, "workspace.json"), "{ \"Projects\": [ {\"Id\": ");
         Assert.Null(service.LoadWorkspace());
+        Assert.Equal("{ \"Projects\": [ {\"Id\": ", File.ReadAllText(Path.Combine(_folder, "workspace.json.unreadable")));
     }
 
     [Fact]
