@@ -15,6 +15,7 @@ public sealed class InputBridgeHistoryStore
     private const int MaxRecords = 500;
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
     private readonly string _filePath;
+    private bool _lastLoadFailed;
 
     public InputBridgeHistoryStore()
         : this(Path.Combine(
@@ -32,6 +33,7 @@ public sealed class InputBridgeHistoryStore
 
     public IReadOnlyList<InputBridgeOutputRecord> Load()
     {
+        _lastLoadFailed = false;
         try
         {
             if (!File.Exists(_filePath))
@@ -44,6 +46,7 @@ public sealed class InputBridgeHistoryStore
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
+            _lastLoadFailed = true;
             return Array.Empty<InputBridgeOutputRecord>();
         }
     }
@@ -51,6 +54,12 @@ public sealed class InputBridgeHistoryStore
     public void Append(InputBridgeOutputRecord record)
     {
         var records = Load().Prepend(record).Take(MaxRecords).ToList();
+        if (_lastLoadFailed)
+        {
+            // 读不出的历史文件不覆盖
+            return;
+        }
+
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
