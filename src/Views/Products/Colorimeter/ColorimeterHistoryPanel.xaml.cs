@@ -296,7 +296,7 @@ public partial class ColorimeterHistoryPanel : UserControl
 
     private void HistoryDataGrid_ContextMenuOpening(object sender, ContextMenuEventArgs e)
     {
-        bool explicitMenuRequest = Mouse.RightButton != MouseButtonState.Pressed;
+        bool explicitMenuRequest = e.CursorLeft < 0 && e.CursorTop < 0;
         if ((!this._canOpenRowContextMenu && !explicitMenuRequest) || this.GetSelectedMeasurement() == null)
         {
             e.Handled = true;
