@@ -54,6 +54,25 @@ public class ProductProtocolParseTests
     }
 
     [Fact]
+    public void Colorimeter_stray_command_byte_before_a_frame_is_skipped()
+    {
+        var result = Parse(ProductKind.Colorimeter,
+            "C0 C4 02 00 29 00 00 00 00 20 42 00 00 34 42 00 00 48 42 00 00 5C 42 00 00 70 42 00 00 78 42 00 00 80 42 00 00 84 42 C3 F5 24 42 7B 14 AA 41 3D 0A F7 3F FF 00");
+        var frame = Assert.IsType<ColorimeterMeasureFrame>(Assert.Single(result.Frames).NativeFrame);
+        Assert.Equal(41.24, frame.Xyz.X, 2);
+    }
+
+    [Fact]
+    public void Transmittance_legacy_statistics_reply_in_two_reads_gives_one_reading()
+    {
+        var protocol = ProductAdapterRegistry.Get(ProductKind.Transmittance).Protocol;
+        protocol.Reset();
+        Assert.Empty(protocol.Parse(Hex("D3 91 01 03 03 00 00 00 03 84 00 00")).Frames);
+        var measurement = Assert.IsType<TglMeasurement>(Assert.Single(protocol.Parse(Hex("C4")).Frames).NativeFrame);
+        Assert.Equal(90.0, measurement.Transmittance, 3);
+    }
+
+    [Fact]
     public void Transmittance_sample_gives_channel_and_percentage()
     {
         var result = Parse(ProductKind.Transmittance, "55 02 0A 10 00 01 FA 3E B0 42 00 00 B5 42 7B B1");
