@@ -70,6 +70,17 @@ public sealed class InputBridgeServiceTests : IDisposable
     }
 
     [Fact]
+    public void Unreadable_history_file_is_not_overwritten_by_the_next_record()
+    {
+        var path = Path.Combine(_folder, "broken-history.json");
+        File.WriteAllText(path, "[ { \"Channel\": ");
+
+        new InputBridgeHistoryStore(path).Append(new InputBridgeOutputRecord { Channel = "csv" });
+
+        Assert.Equal("[ { \"Channel\": ", File.ReadAllText(path));
+    }
+
+    [Fact]
     public async Task Http_channel_sends_body_template_with_method_headers_and_content_type()
     {
         var port = FreePort();
