@@ -1,4 +1,4 @@
-// 重复成员：MainViewModel.13.cs 原第 132-399 行，另一代码库的副本，与保留的成员同名；项目不编译此文件（见 README）。
+// 重复成员：MainViewModel.13.cs（现名 MainViewModel.OptionsAndDeviceFrames.cs）原第 132-399 行，另一代码库的副本，与保留的成员同名；项目不编译此文件（见 README）。
 // 光泽度Pro 主 ViewModel（MVVM 框架）
 using System;
 using System.Collections.Generic;
