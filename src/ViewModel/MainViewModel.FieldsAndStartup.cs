@@ -180,7 +180,7 @@ namespace 光泽度Pro.ViewModel
                 () => _isAutoSaveEnabled && !_isApplyingWorkspace && !_disposed,
                 1500);
 
-            _searchRefreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
+            _searchRefreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(SearchDebounceMs) };
             _searchRefreshTimer.Tick += SearchRefreshTimer_Tick;
 
             _deviceConnectionCoordinator.ConnectionStatusChanged += OnCommunicationConnectionChanged;

@@ -505,7 +505,7 @@ public partial class MainViewModel : ObservableObject, IDisposable,
     {
         if (_pendingV3Measurement is null
             || _pendingV3Angles.Contains(angle)
-            || (message.Timestamp - _pendingV3MeasurementStartedAt).TotalMilliseconds > 3000)
+            || (message.Timestamp - _pendingV3MeasurementStartedAt).TotalMilliseconds > V3MeasurementMergeWindowMs)
         {
             FlushPendingV3Measurement();
             _pendingV3Measurement = CreateMeasurement(message.Timestamp);

@@ -644,7 +644,7 @@ namespace 光泽度Pro.ViewModel
                     : GetLocalizedString("正在搜索蓝牙设备", "Searching Bluetooth devices");
 
                 var bluetoothSearchTask = SearchBluetoothDevicesSafelyAsync();
-                using var usbSearchGate = new SemaphoreSlim(3);
+                using var usbSearchGate = new SemaphoreSlim(MaxParallelUsbSearchCount);
                 var usbSearchTasks = ports
                     .Select(port => SearchUsbPortAsync(port, baudRate, activeProductKind, usbSearchGate))
                     .ToList();
