@@ -425,8 +425,7 @@ namespace 光泽度Pro.ViewModel
 
                 if (SelectedRemoteDevice == null)
                 {
-                    var selectedDevice = MyDevices.FirstOrDefault(item => item.IsOnline) ?? MyDevices.FirstOrDefault();
-                    SelectedRemoteDevice = selectedDevice;
+                    SelectedRemoteDevice = MyDevices.FirstOrDefault(item => item.IsOnline) ?? MyDevices.FirstOrDefault();
                 }
 
                 RemoteDeviceStatusMessage = MyDevices.Count == 0

@@ -64,9 +64,8 @@ public partial class MainViewModel : ObservableObject
             HazeFactor = projectData.HazeFactor,
             InputBridgeSettings = InputBridgeSettingsMapper.FromProductSettings(projectData.Settings)
         };
-        ProjectRuntimeState result = runtimeState;
-        result.LatestMeasurement = string.IsNullOrWhiteSpace(projectData.LatestMeasurement.Id) &&
-                                   string.IsNullOrWhiteSpace(projectData.LatestMeasurement.Timestamp)
+        runtimeState.LatestMeasurement = string.IsNullOrWhiteSpace(projectData.LatestMeasurement.Id) &&
+                                         string.IsNullOrWhiteSpace(projectData.LatestMeasurement.Timestamp)
             ? runtimeState.Measurements.FirstOrDefault() ??
               runtimeState.Standards.FirstOrDefault() ??
               CreateEmptyMeasurement()
@@ -74,14 +73,14 @@ public partial class MainViewModel : ObservableObject
                   .FirstOrDefault(item => !string.IsNullOrWhiteSpace(item.Id) && item.Id == projectData.LatestMeasurement.Id) ??
               ToMeasurementItem(projectData.LatestMeasurement);
         ColorimeterMeasurementData? latestColorimeterMeasurement = projectData.ColorimeterData?.LatestMeasurement;
-        result.LatestColorimeterMeasurement = latestColorimeterMeasurement is not null &&
-                                              (!string.IsNullOrWhiteSpace(latestColorimeterMeasurement.Id) ||
-                                               !string.IsNullOrWhiteSpace(latestColorimeterMeasurement.Timestamp))
+        runtimeState.LatestColorimeterMeasurement = latestColorimeterMeasurement is not null &&
+                                                    (!string.IsNullOrWhiteSpace(latestColorimeterMeasurement.Id) ||
+                                                     !string.IsNullOrWhiteSpace(latestColorimeterMeasurement.Timestamp))
             ? runtimeState.ColorimeterMeasurements
                   .FirstOrDefault(item => !string.IsNullOrWhiteSpace(item.Id) && item.Id == latestColorimeterMeasurement.Id) ??
               ToColorimeterMeasurementItem(latestColorimeterMeasurement)
             : runtimeState.ColorimeterMeasurements.FirstOrDefault();
-        return result;
+        return runtimeState;
     }
 
     private static MeasurementItem ToMeasurementItem(MeasurementData data)
