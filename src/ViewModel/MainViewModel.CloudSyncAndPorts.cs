@@ -417,7 +417,7 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
             ? GetProductDisplayName(probeResult.ProductKind)
             : probeResult.ModelName;
         var serialNumber = probeResult.SerialNumber;
-        var productList = BuildProbeDisplayName(displayName, serialNumber, probeResult.DisplayName);
+        var optionDisplayName = BuildProbeDisplayName(displayName, serialNumber, probeResult.DisplayName);
         var detail = GetLocalizedString($"已识别 USB 设备：{probeResult.MatchedRule}", $"Identified USB device: {probeResult.MatchedRule}");
 
         if (probeResult.ProductKind == Core.Products.ProductKind.Colorimeter)
@@ -433,8 +433,8 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
                     ? factoryProductName
                     : GetProductDisplayName(Core.Products.ProductKind.Colorimeter);
                 serialNumber = factorySerialNumber;
-                productList = hasSerialNumber ? $"{displayName}-{factorySerialNumber}" : displayName;
-                detail = GetLocalizedString($"已读取产品名称/序列号：{productList}", $"Read product name/serial number: {productList}");
+                optionDisplayName = hasSerialNumber ? $"{displayName}-{factorySerialNumber}" : displayName;
+                detail = GetLocalizedString($"已读取产品名称/序列号：{optionDisplayName}", $"Read product name/serial number: {optionDisplayName}");
             }
             else
             {
@@ -443,16 +443,16 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
                     : probeResult.ModelName;
                 displayName = GetProductDisplayName(Core.Products.ProductKind.Colorimeter);
                 serialNumber = "";
-                productList = displayName;
+                optionDisplayName = displayName;
                 detail = string.IsNullOrWhiteSpace(identifiedByCapability)
                     ? GetLocalizedString("已识别色差仪，但尚未读取到产品名称/序列号", "Identified colorimeter, but product name/serial number was not read")
                     : GetLocalizedString($"已识别色差仪类型：{identifiedByCapability}；尚未读取到产品名称/序列号", $"Identified colorimeter type: {identifiedByCapability}; product name/serial number was not read");
             }
         }
 
-        productList = BuildProbeDisplayName(displayName, serialNumber, productList);
-        productList = AppendPortSuffix(productList, portName);
-        return new DevicePortOption(Core.Services.DeviceTransportKind.UsbSerial, portName, productList, detail, displayName, serialNumber, probeResult.ProductKind, probeResult);
+        optionDisplayName = BuildProbeDisplayName(displayName, serialNumber, optionDisplayName);
+        optionDisplayName = AppendPortSuffix(optionDisplayName, portName);
+        return new DevicePortOption(Core.Services.DeviceTransportKind.UsbSerial, portName, optionDisplayName, detail, displayName, serialNumber, probeResult.ProductKind, probeResult);
     }
 
     private static string BuildProbeDisplayName(string modelName, string serialNumber, string preferredDisplayName)

@@ -379,9 +379,9 @@ namespace 光泽度Pro.ViewModel
             var type = isStandard ? "standard" : "sample";
 
             var runtimeState = ActiveProject == null ? null : GetOrCreateProjectState(ActiveProject);
-            var prefix = (isStandard ? runtimeState?.ColorimeterStandardNameSeed : runtimeState?.ColorimeterSampleNameSeed) ?? "";
+            var seedName = (isStandard ? runtimeState?.ColorimeterStandardNameSeed : runtimeState?.ColorimeterSampleNameSeed) ?? "";
 
-            return ColorimeterMeasurementNameGenerator.GenerateName(ColorimeterMeasurements, type, prefix);
+            return ColorimeterMeasurementNameGenerator.GenerateName(ColorimeterMeasurements, type, seedName);
         }
 
         private string InferColorimeterNameSeed(string type)

@@ -551,7 +551,7 @@ public sealed class MeasurementHistoryViewModel : ObservableObject
             _columnPresetKeys.TryGetValue(normalized, out presetKeys);
         }
 
-        var allKeys = string.Equals(normalized, "all", StringComparison.OrdinalIgnoreCase)
+        var visibleKeys = string.Equals(normalized, "all", StringComparison.OrdinalIgnoreCase)
             ? new HashSet<string>(Columns.Select(item => item.Key), StringComparer.OrdinalIgnoreCase)
             : new HashSet<string>(presetKeys ?? [], StringComparer.OrdinalIgnoreCase);
 
@@ -560,7 +560,7 @@ public sealed class MeasurementHistoryViewModel : ObservableObject
         {
             foreach (var column in Columns)
             {
-                column.IsVisible = allKeys.Contains(column.Key);
+                column.IsVisible = visibleKeys.Contains(column.Key);
                 column.DisplayOrder = column.DefaultDisplayOrder;
                 column.Width = column.DefaultWidth;
             }
