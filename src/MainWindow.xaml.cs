@@ -249,8 +249,7 @@ namespace 光泽度Pro
             try
             {
                 // 优先使用 .ico 格式（Windows 首选）
-                var icon = BitmapFrame.Create(new Uri("pack://application:,,,/Assets/velrotix-app.ico", UriKind.Absolute));
-                this.Icon = icon;
+                this.Icon = BitmapFrame.Create(new Uri("pack://application:,,,/Assets/velrotix-app.ico", UriKind.Absolute));
             }
             catch (Exception ex)
             {

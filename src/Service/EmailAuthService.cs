@@ -689,8 +689,7 @@ public class EmailAuthService : IAuthService
         if (code == 0 || code == 200)
             return;
 
-        var message = ParseApiError(json, $"接口返回错误 code={code}");
-        throw new InvalidOperationException(message);
+        throw new InvalidOperationException(ParseApiError(json, $"接口返回错误 code={code}"));
     }
 
     internal static string ParseApiError(string json, string fallback)

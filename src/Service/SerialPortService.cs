@@ -257,14 +257,12 @@ namespace 光泽度Pro.Service
 
         public DeviceInfo GetDeviceInfo()
         {
-            var info = new DeviceInfo
+            return new DeviceInfo
             {
                 IsConnected = IsConnected,
                 Name = IsConnected ? "光泽度测量仪" : "未连接",
                 SerialNumber = IsConnected ? PortName ?? "未知" : "---"
             };
-
-            return info;
         }
 
         #endregion

@@ -56,14 +56,12 @@ namespace 光泽度Pro.Service
 
                 foreach (var project in workspace.Projects)
                 {
-                    var cloudId = await UpsertProjectAsync(session, project);
-                    project.CloudId = cloudId;
+                    project.CloudId = await UpsertProjectAsync(session, project);
                     projectCount++;
 
                     foreach (var standard in project.Standards)
                     {
-                        cloudId = await UpsertStandardAsync(session, project, standard);
-                        standard.CloudId = cloudId;
+                        standard.CloudId = await UpsertStandardAsync(session, project, standard);
                         standardCloudIds[standard.Id] = standard.CloudId;
                         standardCount++;
                     }
@@ -75,8 +73,7 @@ namespace 光泽度Pro.Service
 
                     foreach (var measurement in project.Measurements)
                     {
-                        cloudId = await UpsertMeasurementAsync(session, project, measurement, activeStandardCloudId);
-                        measurement.CloudId = cloudId;
+                        measurement.CloudId = await UpsertMeasurementAsync(session, project, measurement, activeStandardCloudId);
                         measurementCount++;
                     }
                 }

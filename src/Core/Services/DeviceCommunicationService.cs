@@ -221,8 +221,7 @@ namespace 光泽度Pro.Core.Services
 
         private async Task SendHandshakeAsync()
         {
-            var model = ActiveProductAdapter.Protocol.BuildHandshakeCommand();
-            await SendRawDataAsync(model);
+            await SendRawDataAsync(ActiveProductAdapter.Protocol.BuildHandshakeCommand());
         }
 
 

@@ -148,7 +148,7 @@ public partial class MeasurementHistoryPanel : UserControl
     {
         if (column.IsEditable && string.Equals(column.Key, "name", StringComparison.OrdinalIgnoreCase))
         {
-            DataGridTextColumn nameColumn = new()
+            return new DataGridTextColumn
             {
                 Header = viewModel.GetColumnHeader(column),
                 Binding = new System.Windows.Data.Binding(nameof(MeasurementRecordData.Name))
@@ -163,7 +163,6 @@ public partial class MeasurementHistoryPanel : UserControl
                 ElementStyle = CreateTextCellStyle("#0F172A", FontWeights.SemiBold),
                 EditingElementStyle = CreateNameEditingStyle()
             };
-            return nameColumn;
         }
 
         if (string.Equals(column.DisplayKind, "color", StringComparison.OrdinalIgnoreCase))
@@ -171,7 +170,7 @@ public partial class MeasurementHistoryPanel : UserControl
             return CreateColorDataGridColumn(viewModel, column);
         }
 
-        DataGridTextColumn textColumn = new()
+        return new DataGridTextColumn
         {
             Header = viewModel.GetColumnHeader(column),
             Binding = new System.Windows.Data.Binding(".")
@@ -184,7 +183,6 @@ public partial class MeasurementHistoryPanel : UserControl
             IsReadOnly = true,
             ElementStyle = CreateTextCellStyle(ResolveTextColor(column), ResolveTextWeight(column))
         };
-        return textColumn;
     }
 
     private DataGridColumn CreateColorDataGridColumn(MeasurementHistoryViewModel viewModel, MeasurementHistoryColumn column)
@@ -220,7 +218,7 @@ public partial class MeasurementHistoryPanel : UserControl
         stackPanel.AppendChild(swatch);
         stackPanel.AppendChild(text);
 
-        DataGridTemplateColumn templateColumn = new()
+        return new DataGridTemplateColumn
         {
             Header = viewModel.GetColumnHeader(column),
             Width = ResolveColumnWidth(column),
@@ -228,7 +226,6 @@ public partial class MeasurementHistoryPanel : UserControl
             IsReadOnly = true,
             CellTemplate = new DataTemplate { VisualTree = stackPanel }
         };
-        return templateColumn;
     }
 
     private void HistoryDataGrid_CellEditEnding(object? sender, DataGridCellEditEndingEventArgs e)

@@ -47,11 +47,8 @@ public sealed class ExcelActiveWorkbookOutputChannel : IInputBridgeOutputChannel
                 return Task.FromResult(InputBridgeOutputResult.Fail("Excel 直接写入失败：请先打开工作簿并选中起始单元格"));
             }
 
-            dynamic dynamicWorkbook = activeWorkbook;
-            dynamic dynamicSheet = activeSheet;
-            dynamic dynamicSelection = selection;
-            int startRow = Convert.ToInt32((dynamic)dynamicSelection.Row);
-            int startColumn = Convert.ToInt32((dynamic)dynamicSelection.Column);
+            int startRow = Convert.ToInt32(selection.Row);
+            int startColumn = Convert.ToInt32(selection.Column);
             var rows = BuildCellRows(actions);
             if (rows.Count == 0)
             {
@@ -63,13 +60,13 @@ public sealed class ExcelActiveWorkbookOutputChannel : IInputBridgeOutputChannel
                 var row = rows[rowOffset];
                 for (var columnOffset = 0; columnOffset < row.Count; columnOffset++)
                 {
-                    dynamicSheet.Cells[startRow + rowOffset, startColumn + columnOffset].Value2 = row[columnOffset];
+                    activeSheet.Cells[startRow + rowOffset, startColumn + columnOffset].Value2 = row[columnOffset];
                 }
             }
 
-            dynamicSheet.Cells[startRow + rows.Count, startColumn].Select();
-            string workbookName = Convert.ToString((dynamic)dynamicWorkbook.Name) ?? "当前工作簿";
-            string worksheetName = Convert.ToString((dynamic)dynamicSheet.Name) ?? "当前工作表";
+            activeSheet.Cells[startRow + rows.Count, startColumn].Select();
+            string workbookName = Convert.ToString(activeWorkbook.Name) ?? "当前工作簿";
+            string worksheetName = Convert.ToString(activeSheet.Name) ?? "当前工作表";
             return Task.FromResult(InputBridgeOutputResult.Ok($"Excel 已写入：{workbookName} / {worksheetName}，{rows.Count} 行"));
         }
         catch (OperationCanceledException)
