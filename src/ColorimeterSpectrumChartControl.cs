@@ -505,7 +505,7 @@ public sealed class ColorimeterSpectrumChartControl : FrameworkElement
 
     private FormattedText CreateFormattedText(string text, double fontSize, Brush brush)
     {
-        var dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        var pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         return new FormattedText(
             text,
             CultureInfo.InvariantCulture,
@@ -513,7 +513,7 @@ public sealed class ColorimeterSpectrumChartControl : FrameworkElement
             LabelTypeface,
             fontSize,
             brush,
-            dpi);
+            pixelsPerDip);
     }
 
     private static Pen CreatePen(string color, double thickness, double opacity)

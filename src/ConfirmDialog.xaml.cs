@@ -111,19 +111,19 @@ namespace 光泽度Pro
         {
             string background;
             string icon;
-            string iconBackground;
+            string accent;
             string markText;
 
             if (isDestructive)
             {
                 background = "#FEF2F2";
                 icon = "#DC2626";
-                iconBackground = "#EF4444";
+                accent = "#EF4444";
                 markText = "!";
             }
             else
             {
-                (background, icon, iconBackground, markText) = image switch
+                (background, icon, accent, markText) = image switch
                 {
                     MessageBoxImage.Error => ("#FEF2F2", "#DC2626", "#EF4444", "!"),
                     MessageBoxImage.Question => ("#EFF6FF", "#2563EB", "#2563EB", "?"),
@@ -135,8 +135,8 @@ namespace 光泽度Pro
             IconBorder.Background = BrushFrom(background);
             IconText.Foreground = BrushFrom(icon);
             IconText.Text = markText;
-            PrimaryButton.Background = BrushFrom(iconBackground);
-            PrimaryButton.BorderBrush = BrushFrom(iconBackground);
+            PrimaryButton.Background = BrushFrom(accent);
+            PrimaryButton.BorderBrush = BrushFrom(accent);
         }
 
         private static MessageBoxResult GetDefaultResult(MessageBoxButton buttons)

@@ -254,23 +254,23 @@ namespace 光泽度Pro
             const double lift = 16;
 
             var sideGeometry = new StreamGeometry();
-            using (var geometry = sideGeometry.Open())
+            using (var context = sideGeometry.Open())
             {
-                geometry.BeginFigure(new Point(plot.Left + depth, plot.Top - lift), true, true);
-                geometry.LineTo(new Point(plot.Right + depth, plot.Top - lift), true, true);
-                geometry.LineTo(new Point(plot.Right + depth, plot.Bottom - lift), true, true);
-                geometry.LineTo(new Point(plot.Left + depth, plot.Bottom - lift), true, true);
+                context.BeginFigure(new Point(plot.Left + depth, plot.Top - lift), true, true);
+                context.LineTo(new Point(plot.Right + depth, plot.Top - lift), true, true);
+                context.LineTo(new Point(plot.Right + depth, plot.Bottom - lift), true, true);
+                context.LineTo(new Point(plot.Left + depth, plot.Bottom - lift), true, true);
             }
             sideGeometry.Freeze();
             drawingContext.DrawGeometry(SideBrush, null, sideGeometry);
 
             var floorGeometry = new StreamGeometry();
-            using (var geometry = floorGeometry.Open())
+            using (var context = floorGeometry.Open())
             {
-                geometry.BeginFigure(plot.BottomLeft, true, true);
-                geometry.LineTo(plot.BottomRight, true, true);
-                geometry.LineTo(new Point(plot.Right + depth, plot.Bottom - lift), true, true);
-                geometry.LineTo(new Point(plot.Left + depth, plot.Bottom - lift), true, true);
+                context.BeginFigure(plot.BottomLeft, true, true);
+                context.LineTo(plot.BottomRight, true, true);
+                context.LineTo(new Point(plot.Right + depth, plot.Bottom - lift), true, true);
+                context.LineTo(new Point(plot.Left + depth, plot.Bottom - lift), true, true);
             }
             floorGeometry.Freeze();
             drawingContext.DrawGeometry(FloorBrush, null, floorGeometry);

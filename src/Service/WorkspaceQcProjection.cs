@@ -469,9 +469,9 @@ public static class WorkspaceQcProjection
         yield return Number("deltaE00", "ΔE00", data.DeltaE00, "", "judgement", 140, data.Status);
         yield return Number("deltaECmc", "ΔECMC", data.DeltaECmc, "", "judgement", 145);
         yield return Number("deltaE94", "ΔE94", data.DeltaE94, "", "judgement", 150);
-        var (r, gNumeric, blue) = ParseHexRgb(data.Hex);
-        yield return Number("rgbR", "R", r, "", "visual", 160);
-        yield return Number("rgbG", "G", gNumeric, "", "visual", 170);
+        var (red, green, blue) = ParseHexRgb(data.Hex);
+        yield return Number("rgbR", "R", red, "", "visual", 160);
+        yield return Number("rgbG", "G", green, "", "visual", 170);
         yield return Number("rgbB", "B", blue, "", "visual", 180);
         for (var index = 0; index < data.Spectrum.Count; index++)
         {

@@ -154,15 +154,15 @@ public sealed class ColorimeterUsbDiscoveryProbe : IProductUsbDiscoveryProbe
                     string serialNumber = snapshot.SerialNumber.Trim();
                     DeviceCommunicationService.LogSerialDebug($"PROBE C6 factory parsed port={serialPort.PortName} status={status} productType={snapshot.ProductType} productName='{productName}' serial='{serialNumber}'");
 
-                    string displayName = string.IsNullOrWhiteSpace(productName) ? baseIdentity.ModelName : productName;
+                    string modelName = string.IsNullOrWhiteSpace(productName) ? baseIdentity.ModelName : productName;
                     string finalSerial = string.IsNullOrWhiteSpace(serialNumber) ? baseIdentity.SerialNumber : serialNumber;
-                    string detectedText = string.IsNullOrWhiteSpace(finalSerial) ? displayName : $"{displayName}-{finalSerial}";
+                    string displayName = string.IsNullOrWhiteSpace(finalSerial) ? modelName : $"{modelName}-{finalSerial}";
 
                     return baseIdentity with
                     {
-                        ModelName = displayName,
+                        ModelName = modelName,
                         SerialNumber = finalSerial,
-                        DisplayName = detectedText,
+                        DisplayName = displayName,
                         MatchedRule = "C0 device info + C6 factory parameters",
                         RawProperties = new Dictionary<string, string>(baseIdentity.RawProperties)
                         {

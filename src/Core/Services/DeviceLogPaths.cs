@@ -7,13 +7,13 @@ namespace 光泽度Pro.Core.Services
     {
         public static string GetLogFilePath(string fileName)
         {
-            var documentsDir = Path.Combine(
+            var logDirectory = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
                 "光泽度Pro",
                 "Logs");
 
-            Directory.CreateDirectory(documentsDir);
-            return Path.Combine(documentsDir, fileName);
+            Directory.CreateDirectory(logDirectory);
+            return Path.Combine(logDirectory, fileName);
         }
     }
 }

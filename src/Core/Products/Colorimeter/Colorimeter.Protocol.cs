@@ -231,7 +231,7 @@ public sealed class ColorimeterProtocol
         }
 
         var lightType = new ColorimeterLightInfo(frame[3], frame[3] >> 3, frame[3] & 0x07);
-        var spectralReflectance = frame.Length >= 62 ? ReadXyz(frame, 50) : (ColorimeterXyz?)null;
+        var secondXyz = frame.Length >= 62 ? ReadXyz(frame, 50) : (ColorimeterXyz?)null;
 
         return new ColorimeterMeasureFrame(
             frame[0],
@@ -243,7 +243,7 @@ public sealed class ColorimeterProtocol
             lightType,
             spectrum,
             ReadXyz(frame, 38),
-            spectralReflectance);
+            secondXyz);
     }
 
     private static ColorimeterParsedFrame? ParseDeviceInfoFrame(byte[] frame)

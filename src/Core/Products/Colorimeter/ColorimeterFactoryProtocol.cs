@@ -165,10 +165,10 @@ public static class ColorimeterFactoryProtocol
         }
 
         var operation = frame[1];
-        var length = frame.Length > 2 ? frame[2] : 0;
+        var version = frame.Length > 2 ? frame[2] : 0;
         var status = ResolveStatus(frame);
         var payload = ResolvePayload(frame);
-        response = new ColorimeterFactoryResponseFrame(frame[0], frame.Length, operation, length, status, payload);
+        response = new ColorimeterFactoryResponseFrame(frame[0], frame.Length, operation, version, status, payload);
         return true;
     }
 
