@@ -272,7 +272,7 @@ namespace 光泽度Pro.Core.Services
         {
             var response = await SendGlossQtCommandAsync(
                 GlossQtStandardValueProtocol.BuildReadParamsCommand(),
-                expectedCommand: 0xD1,
+                expectedCommand: GlossQtStandardValueProtocol.CmdReadParams,
                 timeoutMs: timeoutMs);
 
             if (response == null)
@@ -300,7 +300,7 @@ namespace 光泽度Pro.Core.Services
         {
             var readResponse = await SendGlossQtCommandAsync(
                 GlossQtStandardValueProtocol.BuildReadParamsCommand(),
-                expectedCommand: 0xD1,
+                expectedCommand: GlossQtStandardValueProtocol.CmdReadParams,
                 timeoutMs: timeoutMs);
 
             if (readResponse == null)
@@ -322,7 +322,7 @@ namespace 光泽度Pro.Core.Services
             var command = baseParams.BuildWriteStandardValueCommand(standardValue);
             var ack = await SendGlossQtCommandAsync(
                 command,
-                expectedCommand: 0xD0,
+                expectedCommand: GlossQtStandardValueProtocol.CmdWriteParams,
                 timeoutMs: timeoutMs);
 
             if (ack == null)
@@ -361,7 +361,7 @@ namespace 光泽度Pro.Core.Services
         {
             var response = await SendGlossQtCommandAsync(
                 GlossQtStandardValueProtocol.BuildStandardCalibrationCommand(),
-                expectedCommand: 0xC2,
+                expectedCommand: GlossQtStandardValueProtocol.CmdStandardCalibration,
                 timeoutMs: timeoutMs);
 
             if (response == null)
