@@ -1,5 +1,6 @@
 using System.Globalization;
 using 光泽度Pro.Core.Products;
+using 光泽度Pro.Core.Products.Colorimeter;
 using 光泽度Pro.Core.Products.Transmittance;
 using 光泽度Pro.Core.Qc;
 
@@ -229,7 +230,7 @@ public static class WorkspaceQcProjection
             [
                 new ToleranceRuleData
                 {
-                    FieldKey = GetColorimeterToleranceField(project.ColorimeterData?.Formula),
+                    FieldKey = ColorimetryCalculator.GetActiveDeltaEKey(project.ColorimeterData?.Formula),
                     AbsoluteTolerance = project.ColorimeterData?.Tolerance ?? 1d
                 }
             ],
@@ -500,7 +501,7 @@ public static class WorkspaceQcProjection
         ColorimeterMeasurementData data,
         ColorimeterProjectData? settings)
     {
-        var toleranceField = GetColorimeterToleranceField(settings?.Formula ?? data.Formula);
+        var toleranceField = ColorimetryCalculator.GetActiveDeltaEKey(settings?.Formula ?? data.Formula);
         var difference = toleranceField switch
         {
             "deltaE76" => data.DeltaE76,
@@ -630,26 +631,5 @@ public static class WorkspaceQcProjection
         return string.IsNullOrWhiteSpace(value)
                || value == "---"
                || value == "未连接";
-    }
-
-    private static string GetColorimeterToleranceField(string formula)
-    {
-        if (string.Equals(formula, "CIE76", StringComparison.OrdinalIgnoreCase) ||
-            string.Equals(formula, "dE*ab", StringComparison.OrdinalIgnoreCase))
-        {
-            return "deltaE76";
-        }
-
-        if (string.Equals(formula, "dE*cmc", StringComparison.OrdinalIgnoreCase))
-        {
-            return "deltaECmc";
-        }
-
-        if (string.Equals(formula, "dE*94", StringComparison.OrdinalIgnoreCase))
-        {
-            return "deltaE94";
-        }
-
-        return "deltaE00";
     }
 }

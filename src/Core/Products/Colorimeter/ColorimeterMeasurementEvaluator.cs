@@ -24,13 +24,7 @@ public sealed class ColorimeterMeasurementEvaluator : IProductMeasurementEvaluat
         AddColorValues(record, sample, difference, formula);
         if (difference is not null)
         {
-            var key = formula.Trim().ToLowerInvariant() switch
-            {
-                "de*ab" or "cie76" => "deltaE76",
-                "de*cmc" or "cmc" => "deltaECmc",
-                "de*94" or "cie94" => "deltaE94",
-                _ => "deltaE00"
-            };
+            var key = ColorimetryCalculator.GetActiveDeltaEKey(formula);
             var deltaE = ColorimetryCalculator.GetActiveDeltaE(difference.DeltaE76, difference.DeltaE00, difference.DeltaECmc, difference.DeltaE94, formula);
             record.Result.OverallStatus = difference.IsPass ? "pass" : "fail";
             record.Result.Summary = key + "=" + deltaE.ToString("0.###", CultureInfo.InvariantCulture);

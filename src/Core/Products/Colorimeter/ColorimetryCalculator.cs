@@ -48,13 +48,26 @@ public static class ColorimetryCalculator
     /// </summary>
     public static double GetActiveDeltaE(double deltaE76, double deltaE00, double deltaECmc, double deltaE94, string formula)
     {
-        var normalized = (formula ?? "").Trim().ToLowerInvariant();
-        return normalized switch
+        return GetActiveDeltaEKey(formula) switch
         {
-            "de*ab" or "cie76" or "deltae76" => deltaE76,
-            "de*cmc" or "cmc" or "deltaecmc" => deltaECmc,
-            "de*94" or "cie94" or "deltae94" => deltaE94,
+            "deltaE76" => deltaE76,
+            "deltaECmc" => deltaECmc,
+            "deltaE94" => deltaE94,
             _ => deltaE00
+        };
+    }
+
+    /// <summary>
+    /// 按公式名取判定字段键（deltaE76/deltaECmc/deltaE94/deltaE00），公式名同 <see cref="GetActiveDeltaE"/>。
+    /// </summary>
+    public static string GetActiveDeltaEKey(string? formula)
+    {
+        return (formula ?? "").Trim().ToLowerInvariant() switch
+        {
+            "de*ab" or "cie76" or "deltae76" => "deltaE76",
+            "de*cmc" or "cmc" or "deltaecmc" => "deltaECmc",
+            "de*94" or "cie94" or "deltae94" => "deltaE94",
+            _ => "deltaE00"
         };
     }
 
