@@ -321,8 +321,7 @@ public sealed class ColorimeterSpectrumChartControl : FrameworkElement
                 continue;
             }
 
-            var value = index < values.Count ? values[index] : 0;
-            points.Add(new Point(MapX(index, plot, count), MapY(value, plot, maxValue)));
+            points.Add(new Point(MapX(index, plot, count), MapY(values[index], plot, maxValue)));
         }
 
         if (points.Count < 2)
