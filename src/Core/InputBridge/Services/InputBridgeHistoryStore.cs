@@ -15,7 +15,6 @@ public sealed class InputBridgeHistoryStore
     private const int MaxRecords = 500;
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
     private readonly string _filePath;
-    private bool _lastLoadFailed;
 
     public InputBridgeHistoryStore()
         : this(Path.Combine(
@@ -33,7 +32,35 @@ public sealed class InputBridgeHistoryStore
 
     public IReadOnlyList<InputBridgeOutputRecord> Load()
     {
-        _lastLoadFailed = false;
+        return ReadRecords() ?? Array.Empty<InputBridgeOutputRecord>();
+    }
+
+    public void Append(InputBridgeOutputRecord record)
+    {
+        var existing = ReadRecords();
+        if (existing is null)
+        {
+            // 读不出的历史文件不覆盖
+            return;
+        }
+
+        var records = existing.Prepend(record).Take(MaxRecords).ToList();
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
+            File.WriteAllText(_filePath, JsonSerializer.Serialize(records, JsonOptions));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // 历史写入失败不影响本次输出结果
+        }
+    }
+
+    /// <summary>
+    /// 读取历史文件；文件读不出时返回 null。
+    /// </summary>
+    private IReadOnlyList<InputBridgeOutputRecord>? ReadRecords()
+    {
         try
         {
             if (!File.Exists(_filePath))
@@ -46,28 +73,7 @@ public sealed class InputBridgeHistoryStore
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
-            _lastLoadFailed = true;
-            return Array.Empty<InputBridgeOutputRecord>();
-        }
-    }
-
-    public void Append(InputBridgeOutputRecord record)
-    {
-        var records = Load().Prepend(record).Take(MaxRecords).ToList();
-        if (_lastLoadFailed)
-        {
-            // 读不出的历史文件不覆盖
-            return;
-        }
-
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
-            File.WriteAllText(_filePath, JsonSerializer.Serialize(records, JsonOptions));
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            // 历史写入失败不影响本次输出结果
+            return null;
         }
     }
 }
