@@ -266,13 +266,13 @@ public partial class MainViewModel
             !string.Equals(_transmittanceCurrentChannel, TransmittanceCurrentChannel, StringComparison.OrdinalIgnoreCase);
 
         _transmittanceSupportedChannels = normalizedChannels;
-        _transmittancePrimaryChannel = _transmittanceSupportedChannels.FirstOrDefault(TransmittanceChannels.Cie) ??
+        _transmittancePrimaryChannel = _transmittanceSupportedChannels.FirstOrDefault(channel => string.Equals(channel, TransmittanceChannels.Cie, StringComparison.OrdinalIgnoreCase)) ??
             _transmittanceSupportedChannels.FirstOrDefault() ??
             TransmittanceChannels.Cie;
 
         if (currentChanged)
         {
-            _transmittanceCurrentChannel = _transmittanceSupportedChannels.FirstOrDefault(TransmittanceChannels.Cie) ??
+            _transmittanceCurrentChannel = _transmittanceSupportedChannels.FirstOrDefault(channel => string.Equals(channel, TransmittanceChannels.Cie, StringComparison.OrdinalIgnoreCase)) ??
                 _transmittancePrimaryChannel;
         }
 

@@ -1,5 +1,6 @@
 using 光泽度Pro.Core.Products;
 using 光泽度Pro.Core.Products.Colorimeter;
+using 光泽度Pro.Core.Products.Gloss;
 using 光泽度Pro.Core.Products.Transmittance;
 using static 光泽度Pro.Tests.TestBytes;
 
@@ -38,6 +39,18 @@ public class ProductProtocolParseTests
     {
         var result = Parse(ProductKind.Gloss, "AA 55 01 07 01 23 03 E8 00 00 01 18");
         Assert.Empty(result.Frames);
+    }
+
+    [Fact]
+    public void Gloss_QT_reply_with_bad_crc_is_skipped_for_the_next_frame()
+    {
+        var corrupted = GlossQtStandardValueProtocol.BuildFrame(0xD1, 0x01, totalLength: 0x0B);
+        corrupted[3] = 0x06;
+        var valid = GlossQtStandardValueProtocol.BuildFrame(0xD0, 0x01, [0, 1]);
+
+        var frame = Assert.Single(new GlossQtFrameStreamParser().Feed([.. corrupted, .. valid]));
+        Assert.Equal(0xD0, frame.Command);
+        Assert.True(frame.CrcValid);
     }
 
     [Fact]

@@ -46,7 +46,7 @@ public sealed class GlossQtFrameStreamParser
                     break;
                 }
 
-                if (GlossQtStandardValueProtocol.TryParseLengthPrefixedFrame(_buffer.GetRange(0, declaredLength).ToArray(), out var parsed))
+                if (GlossQtStandardValueProtocol.TryParseLengthPrefixedFrame(_buffer.GetRange(0, declaredLength).ToArray(), out var parsed) && parsed!.CrcValid == true)
                 {
                     frames.Add(parsed!);
                     _buffer.RemoveRange(0, declaredLength);
